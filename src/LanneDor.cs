@@ -551,34 +551,6 @@ internal sealed class TrayContext : ApplicationContext
         } catch { }
     }
 
-    // 캐논 웹 관리 화면에서 내보낸 주소록(.dcm)에 이 PC를 FTP 수신처로 더한 새 파일을 만든다.
-    private void CanonAddressBook() {
-        MessageBox.Show("캐논 웹 관리 화면(Remote UI)에서 [설정/등록 → 데이터 관리 → 내보내기]로\r\n"
-            + "주소록을 보안 'Level1'로 내보낸 .dcm 파일을 고르세요.\r\n\r\n"
-            + "그 파일에 이 PC를 FTP 수신처('" + receiver.Config.DisplayName + "')로 더한 새 파일을 만듭니다.",
-            "캐논 주소록에 이 PC 추가");
-        using (OpenFileDialog ofd = new OpenFileDialog()) {
-            ofd.Filter = "캐논 내보내기 파일 (*.dcm;*.abk)|*.dcm;*.abk|모든 파일|*.*";
-            ofd.Title = "캐논에서 내보낸 주소록 파일 선택";
-            if (ofd.ShowDialog() != DialogResult.OK) return;
-            try {
-                string ip = receiver.PcIpFor(null);
-                string outPath = CanonDcm.AddFtpDestination(ofd.FileName, receiver.Config.DisplayName, ip);
-                Receiver.Log("캐논 주소록 파일 생성: " + outPath + " (수신처 " + receiver.Config.DisplayName + " → ftp://" + ip + ")");
-                MessageBox.Show("만들었습니다:\r\n" + outPath + "\r\n\r\n"
-                    + "수신처 이름: " + receiver.Config.DisplayName + "\r\nFTP 주소: " + ip + " (익명 로그인)\r\n\r\n"
-                    + "캐논 웹 관리 화면 → [설정/등록 → 데이터 관리 → 가져오기]에서 이 파일을 고르고,\r\n"
-                    + "내보낼 때 넣은 비밀번호를 그대로 넣어 가져오세요.\r\n기존 주소록 항목은 그대로 들어 있습니다.",
-                    "캐논 주소록에 이 PC 추가");
-                // "/select," opens the folder with the new file highlighted; failure to open
-                // Explorer does not affect the result.
-                try { Process.Start("explorer.exe", "/select,\"" + outPath + "\""); } catch { }
-            } catch (Exception e) {
-                MessageBox.Show(e.Message, "캐논 주소록에 이 PC 추가", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            }
-        }
-    }
-
     /// <summary>
     /// Creating the folder first keeps Explorer from failing on a path that does not exist yet; a
     /// null or invalid SaveFolder is silently ignored.

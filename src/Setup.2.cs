@@ -70,7 +70,7 @@ partial class Setup : Form
         ip.Text = "";
         Controls.Add(ip);
         ButtonAt(check, "연결 확인 후 추가", 446, 144, 242);
-        check.Click += async (s, e) => await CheckAndAdd();
+        check.Click += async (s, e) => await CheckCustomerInput();
         ButtonAt(findAll, "입력 IP 대역 검색 (1~254)", 30, 185, 320);
         findAll.Height = 32;
         ButtonAt(findRange, "PC 네트워크 검색", 368, 185, 320);
@@ -149,8 +149,8 @@ partial class Setup : Form
         ButtonAt(logs, "기록 폴더", 507, 570, 181);
         install.BackColor = Color.FromArgb(27, 99, 175); install.ForeColor = Color.White; install.FlatStyle = FlatStyle.Flat;
         logs.Enabled = false;
-        dry.Click += async (s, e) => { await Run(true); };
-        install.Click += async (s, e) => { await Run(false); };
+        dry.Click += async (s, e) => { await Install(true); };
+        install.Click += InstallChecked;
         // The folder opens only after work has been assigned; until then the click does nothing.
         logs.Click += (s, e) => { if (work != null) Process.Start("explorer.exe", Quote(work)); };
         progress.SetBounds(30, 625, 658, 8); Controls.Add(progress);

@@ -107,90 +107,6 @@ internal partial class Setup : Form
         Busy(false, summary); Log("완료");
     }
 
-    async Task Run(bool validation)
-    {
-        // When Install.IsUsable rejects the selected network entry, the run stops with a message
-        // before any rows are read or the form is locked.
-        if (!Install.IsUsable(currentNetwork))
-        {
-            MessageBox.Show(this, "현재 PC의 프린터 네트워크가 연결되지 않았습니다. 네트워크 케이블을 확인한 뒤 새로고침해 주세요.", "PC IP 확인");
-            return;
-        }
-        if (validation)
-        {
-            // Validation needs two source files. The PPD is looked up directly in FilesFolder,
-            // while the DLL is looked up in its subfolder, for example FilesFolder\우성
-            // BK\TnboxMpsXpsP.dll. If either is missing, nothing is installed.
-            foreach (string required in new string[] { "19010486.PPD", "TnboxMpsXpsP.dll" })
-            {
-                bool bkFile = string.Equals(required, "TnboxMpsXpsP.dll", StringComparison.OrdinalIgnoreCase);
-                if (!File.Exists(Path.Combine(settings.FilesFolder, bkFile ? "우성 BK\\" : "", required)))
-                {
-                    MessageBox.Show(this, "인증서버에 필요한 원본 파일이 없습니다:\r\n" + required + "\r\n파일을 확인한 뒤 다시 시도해 주세요.", "인증 설치 실패");
-                    return;
-                }
-            }
-        }
-        ArrayList selections = new ArrayList();
-        // Every row is read, checked or not. SubItems[1] holds the IP address and SubItems[2] the
-        // model name.
-        foreach (ListViewItem row in targets.Items)
-        {
-            string ip = row.SubItems[1].Text;
-            if (validation && Regex.IsMatch(ip, @"\.254$"))
-            {
-                row.SubItems[4].Text = "인증 제외(.254 서버)"; row.EnsureVisible();
-                continue;
-            }
-            // Validation only handles the row marked as default; the other rows get an exclusion
-            // note and are skipped.
-            bool def = RowFlag(row, ColDef);
-            if (validation && !def) { row.SubItems[4].Text = "인증 제외(기본 프린터 아님)"; row.EnsureVisible(); continue; }
-            bool isScan = RowFlag(row, 4) && !validation; // 스캐너가 없는 모델은 항상 제외
-            // Outside validation, the mode string joins the row's modes in fixed order and adds
-            // TEST when test printing is on. For example, SP and BK with a test page gives
-            // "SP,BK,TEST". Scanner arguments are filled only for rows with the scan flag, and the
-            // last argument is true only for validation rows that are the default.
-            selections.Add(new Install.TargetSelection(
-                row.SubItems[1].Text,
-                row.SubItems[2].Text,
-                mapping.Checked,
-                validation ? "," : string.Join(",", RowModes(row)) + (RowFlag(row, ColTest) ? ",TEST" : ""),
-                isScan ? scanName.Checked : false,
-                isScan ? scanNaps.Text : null,
-                isScan ? scanVendor.Text : null,
-                validation && def
-            ));
-        }
-        // In install mode with no rows at all, a row is created from the IP box using the first
-        // alias of the first model, and the last row in the list is taken to be that new row. This
-        // needs settings.Models to be non-empty.
-        if (selections.Count == 0 && !validation)
-        {
-            AddDetectedTarget(ip.Text.Trim(), settings.Models[0].Aliases[0]);
-            ListViewItem row = targets.Items[targets.Items.Count - 1];
-            selections.Add(new Install.TargetSelection(
-                row.SubItems[1].Text, row.SubItems[2].Text, mapping.Checked, string.Join(",", RowModes(row)) + (RowFlag(row, ColTest) ? ",TEST" : ""),
-                false, null, scanNaps.Text, RowFlag(row, ColDef)));
-        }
-        // Copies the untyped ArrayList into a typed array for the read-only collection that
-        // Install.Selected receives.
-        Install.TargetSelection[] chosen = (Install.TargetSelection[])selections.ToArray(typeof(Install.TargetSelection));
-        if (chosen.Length == 0)
-        {
-            MessageBox.Show(this, validation ? "변경할 .14 PC 또는 .242 프린터가 없습니다." : "최소 한 대를 선택하세요.", validation ? "인증 변경" : "프린터 설치");
-            return;
-        }
-        // The form is locked only after every early return above, so a refused run never leaves
-        // the controls disabled.
-        Busy(true, validation ? "인증 여부를 확인하고 변경하는 중입니다." : "설치 준비 중입니다.");
-        Log(validation ? "■ 인증 변경" : "■ 자동 설치");
-        // Progress and RequestScanner are passed to the worker as callbacks, and the result only
-        // chooses the final status text.
-        bool ok = await Task.Run(() => Install.Selected(work, settings.FilesFolder, validation, check.Checked, new ReadOnlyCollection<Install.TargetSelection>(chosen), Progress, RequestScanner));
-        Busy(false, ok ? "완료 · 설치 기록을 확인하세요" : "확인 필요 · 결과 창과 변경 내역을 확인하세요");
-    }
-
     void ReadLog()
     {
         try
@@ -454,143 +370,6 @@ internal partial class Setup : Form
     }
 
     /// <summary>
-    /// Replaces the whole form with a monitoring-service selection screen. It sets busy directly
-    /// instead of calling Busy, queries the server with an empty location, and then builds a list
-    /// of PCs and buttons whose install button hands over to RunInstallationProgress.
-    /// </summary>
-    async Task InstallMonitoringStandalone()
-    {
-        busy = true;
-        note.Text = "기본 업체를 확인하는 중입니다…";
-        monitoringNotes.Clear();
-
-        string company = SelectedCompanyJson();
-        string location = "";
-        var pcs = await Task.Run(() => AskSiteTintec(company, ""));
-        if (pcs == null)
-        {
-            note.Text = "사무실 PC 확인 실패 · 로컬 설치를 계속할 수 있습니다";
-            if (MessageBox.Show(this, "같은 사무실 PC 목록을 확인하지 못했습니다.\r\n\r\n이 PC에서 모니터링 서비스 설치만 진행할까요?", "모니터링 서비스 설치", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) { busy = false; return; }
-            // If the server cannot be reached and the user agrees, the list becomes this machine
-            // alone, marked as on the same network.
-            pcs = new List<SitePc> { new SitePc { Pc = System.Environment.MachineName, SameNet = true } };
-        }
-        // Every PC starts with the same time-based location value, which the location box can
-        // later overwrite.
-        location = MonitoringLocation("", DateTime.Now);
-        foreach (var selected in pcs) selected.Location = location;
-        // Sorts this machine first, then online PCs, then by name ignoring case. For example, the
-        // order THIS, B (online), A (offline) is kept as it is.
-        pcs.Sort((leftPc, rightPc) =>
-        {
-                    bool pc = leftPc.Pc.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase), oldPc = rightPc.Pc.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase);
-                    if (pc != oldPc) return pc ? -1 : 1;
-                    if (leftPc.Online != rightPc.Online) return leftPc.Online ? -1 : 1;
-                    return StringComparer.OrdinalIgnoreCase.Compare(leftPc.Pc, rightPc.Pc);
-        });
-
-        // These counts of same-network PCs that are online, installed and running decide which
-        // rows are pre-checked and what the recommended button picks.
-        var sameNetwork = new List<SitePc>();
-        int activeSameNetwork = 0, installedSameNetwork = 0, runningSameNetwork = 0;
-        foreach (var selected in pcs)
-        {
-            if (selected.SameNet && selected.Online) activeSameNetwork++;
-            if (selected.SameNet && selected.Installed) installedSameNetwork++;
-            if (selected.SameNet && selected.Running) runningSameNetwork++;
-        }
-        foreach (var selected in pcs) if (selected.SameNet) sameNetwork.Add(selected);
-        // When no PC shares this network, every PC is treated as a candidate.
-        if (sameNetwork.Count == 0) sameNetwork.AddRange(pcs);
-
-        // Removes all previous controls, so the setup screen is gone for the rest of this form's
-        // life.
-        this.Controls.Clear();
-        var title = new Label { Text = "모니터링 서비스 설치 · " + (pcs.Count == 1 ? "이 PC" : sameNetwork.Count + "대 선택됨"), ForeColor = Theme.Header, Font = new Font("맑은 고딕", 16, FontStyle.Bold), Left = 20, Top = 14, Width = 700 };
-        var sub = new Label { Text = (pcs.Count == 1 ? "이 PC에 포함된 서비스 설치 파일을 적용합니다." : "웹 감지를 참고해 설치할 PC를 확인하고 지정하세요."), ForeColor = Theme.Muted, Font = Theme.Font, Left = 23, Top = 46, Width = pcs.Count == 1 ? 700 : 845, Height = 38 };
-        var companyLbl = new Label { Text = "기본 업체", ForeColor = Theme.Ink, Font = new Font(Theme.Font, FontStyle.Bold), Left = pcs.Count == 1 ? 575 : 940, Top = pcs.Count == 1 ? 18 : 14, Width = 80 };
-        // Only the file name part of the company value is shown. For example, a value ending in
-        // "\abc.json" shows "abc", and "default" shows a no-suggestion text in warning colour.
-        string companyName = Path.GetFileNameWithoutExtension(company);
-        var companyInfo = new Label { Text = (companyName == "default" ? "제안 없음" : companyName), ForeColor = (companyName == "default" ? Theme.Warning : Theme.Ink), Font = Theme.Font, Left = pcs.Count == 1 ? 660 : 1025, Top = pcs.Count == 1 ? 20 : 16, Width = pcs.Count == 1 ? 185 : 180, Tag = "company" };
-        var locationLbl = new Label { Text = "지점 식별값", ForeColor = Theme.Ink, Font = new Font(Theme.Font, FontStyle.Bold), Left = pcs.Count == 1 ? 20 : 940, Top = pcs.Count == 1 ? 18 : 45, Width = 100 };
-        var locationInput = new CueTextBox { Cue = "MMddHH", Left = pcs.Count == 1 ? 125 : 1025, Top = pcs.Count == 1 ? 14 : 41, Width = pcs.Count == 1 ? 115 : 180, Font = Theme.Font, Text = location, MaxLength = 100 };
-        // The closure carries the last applied value in location. PCs whose value equals it, or
-        // where both are blank, take the new text; any PC holding a different value marks the
-        // update as incomplete in the note.
-        Action applyLocation = () =>
-        {
-            string previous = location ?? "";
-            location = locationInput.Text.Trim();
-            bool updatedAll = true;
-            foreach (var selected in pcs) if (selected.Location == previous || (string.IsNullOrWhiteSpace(selected.Location) && string.IsNullOrWhiteSpace(previous))) selected.Location = location; else updatedAll = false;
-            if (!updatedAll) { locationInput.Text = location; note.Text = "다른 지점 값이 있는 PC가 있어 전체 변경을 중단했습니다"; }
-            else note.Text = string.IsNullOrWhiteSpace(location) ? "지점 식별값을 비우면 사용 불가일 때 서버가 입력칸을 자동으로 채웁니다" : "선택한 PC에 동일한 지점 식별값을 지정했습니다";
-        };
-        // The value is applied on every keystroke, and trimmed and applied again when the box
-        // loses focus.
-        locationInput.TextChanged += delegate { applyLocation(); };
-        locationInput.Leave += delegate { locationInput.Text = locationInput.Text.Trim(); applyLocation(); };
-        // OwnerDraw is on only to draw centred bold headers; items and sub-items use default
-        // drawing.
-        var list = new ListView { Left = 20, Top = 90, Width = pcs.Count == 1 ? 700 : 845, Height = 300, View = View.Details, CheckBoxes = true, FullRowSelect = true, GridLines = true, HideSelection = false, OwnerDraw = true, Font = Theme.Font, ForeColor = Theme.Ink, BackColor = Color.White };
-        list.Columns.Add("PC", 85); list.Columns.Add("연결", 100, HorizontalAlignment.Center); list.Columns.Add("같은 네트워크", 100, HorizontalAlignment.Center); list.Columns.Add("감지된 서비스", 160, HorizontalAlignment.Center); list.Columns.Add("설치 실행", 100, HorizontalAlignment.Center); list.Columns.Add("지점번호", 140, HorizontalAlignment.Center); list.Columns.Add("상태", 180);
-        list.DrawColumnHeader += delegate (object sender, DrawListViewColumnHeaderEventArgs e)
-        {
-            e.DrawBackground();
-            TextFormatFlags centered = TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis;
-            TextRenderer.DrawText(e.Graphics, e.Header.Text, Theme.Bold, e.Bounds, Color.Black, centered);
-        };
-        list.DrawItem += delegate (object sender, DrawListViewItemEventArgs e) { e.DrawDefault = true; };
-        list.DrawSubItem += delegate (object sender, DrawListViewSubItemEventArgs e) { e.DrawDefault = true; };
-        // Column i is shown at position copyTo[i]. Status, column 6, moves to the front; PC moves
-        // to second; and the install-run and branch-number columns swap places.
-        int[] copyWith = { 0, 1, 2, 3, 4, 5, 6 }, copyTo = { 1, 2, 3, 5, 6, 4, 0 };
-        for (int i = 0; i < copyWith.Length; i++) list.Columns[copyWith[i]].DisplayIndex = copyTo[i];
-        foreach (var selected in pcs)
-        {
-            string detected = "송출 " + (selected.SameNet ? (activeSameNetwork > 1 ? "우선 확인" : "지원") : "후보") + " · " + (selected.Installed ? "확인" : "확인 전");
-            // A row is pre-checked when it is the only PC or on the same network, and, with
-            // several PCs, when either no same-network PC is online or fewer are installed or
-            // running than are online. For example, with 3 online, 3 installed and 2 running, 2 <
-            // 3, so same-network rows are checked.
-            var item = new ListViewItem(new[] { "SITE" + selected.Pc, selected.Online ? "연결" : "확인 어려움", selected.SameNet ? "현재 접속 PC" : selected.Online ? "확인됨" : "확인 안 됨", detected, "확인됨", selected.Location, selected.Running ? "실행 확인" : selected.Error ? "확인 실패" : "실행 확인 전" }) { Tag = selected, Checked = (pcs.Count == 1 || selected.SameNet) && (pcs.Count > 1 || (activeSameNetwork == 0 || installedSameNetwork < activeSameNetwork) || runningSameNetwork < activeSameNetwork), ForeColor = selected.Running ? Theme.Success : Theme.Ink };
-            list.Items.Add(item);
-        }
-        Panel monitoringActions = new Panel { Left = 20, Top = 420, Width = list.Width, Height = 56 };
-        var selectAll = new CueButton { Text = "선택", Cue = "모든 PC를 한 번에 선택합니다.", Left = 20, Top = 20, Width = 110, Height = 38, Font = Theme.Font };
-        var selectRecommended = new CueButton { Text = "권장 설치", Cue = "같은 네트워크와 로컬 PC를 우선 선택합니다.", Left = 140, Top = 20, Width = 140, Height = 38, Font = Theme.Font };
-        var cancel = new CueButton { Text = "취소", Cue = "설치를 중단하고 이전 화면으로 돌아갑니다.", Left = 510, Top = 20, Width = 110, Height = 38, Font = Theme.Menu };
-        var okButton = new CueButton { Text = "설치 실행", Cue = "선택한 PC에 모니터링 서비스 설치를 시작합니다.", Left = 640, Top = 20, Width = 120, Height = 38, Font = Theme.Bold };
-        Theme.StylePrimary(okButton);
-        cancel.BackColor = Theme.Panel; cancel.ForeColor = Theme.Ink; cancel.FlatStyle = FlatStyle.Flat; cancel.FlatAppearance.BorderColor = Theme.Border; cancel.Cursor = Cursors.Hand;
-        monitoringActions.Controls.AddRange(new Control[] { selectAll, selectRecommended, cancel, okButton });
-        // Select-all checks every row. With several PCs, the recommended button checks
-        // same-network rows only if no same-network PC has the service installed, and only this
-        // machine unless more than one same-network PC is online. With a single PC, both buttons
-        // check it.
-        EventHandler selectListItems = (s, e) =>
-        {
-            bool selectingAll = s == selectAll;
-            foreach (ListViewItem item in list.Items)
-            {
-                if (!selectingAll && pcs.Count > 1) item.Checked = (item.Tag as SitePc) != null && (item.Tag as SitePc).SameNet && installedSameNetwork == 0 && ((item.Tag as SitePc).Pc.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase) || activeSameNetwork > 1);
-                else item.Checked = selectingAll || pcs.Count == 1;
-            }
-            list.Select();
-        };
-        selectAll.Click += selectListItems; selectRecommended.Click += selectListItems;
-        // Clicks with nothing checked are ignored; otherwise the session is refreshed and the
-        // theme applied before installation progress starts.
-        okButton.Click += delegate { if (list.CheckedItems.Count == 0) return; RefreshCenterSession(); ApplyDarkTheme(this); RunInstallationProgress(); };
-        cancel.Click += delegate { Close(); };
-        this.Controls.AddRange(new Control[] { title, sub, companyLbl, companyInfo, locationLbl, locationInput, list, monitoringActions }); Theme.ApplyTheme(this);
-        // With several PCs, focus goes to the list; a single-PC screen focuses Cancel.
-        this.ActiveControl = pcs.Count > 1 ? list : (Control)cancel;
-        busy = false;
-    }
-
-    /// <summary>
     /// Starts the process without a shell or window and polls every 250 ms with Task.Delay, so an
     /// awaiting UI thread is not blocked. It returns the exit code, and errors from Start propagate
     /// to the caller.
@@ -617,6 +396,40 @@ internal partial class Setup : Form
     {
         monitoringNotes.Add(text.TrimEnd(new char[] { '\r', '\n' }));
         log.AppendText(text);
+    }
+
+    void Log(string text)
+    {
+        log.AppendText(text + Environment.NewLine);
+    }
+
+    /// <summary>
+    /// Installed comes from the file check alone; running means a TnboxMpsMonitoringApp process
+    /// exists on this PC.
+    /// </summary>
+    string LocalMonitoringStatus()
+    {
+        if (!LocalTintecInstalled()) return "설치 안 됨";
+        Process[] running = Process.GetProcessesByName("TnboxMpsMonitoringApp");
+        foreach (Process p in running) p.Dispose();
+        return running.Length > 0 ? "설치됨 · 실행 중" : "설치됨 · 실행 안 됨";
+    }
+
+    /// <summary>
+    /// The company value sent to the heartbeat center, as CheckSiteMonitoring computes it.
+    /// </summary>
+    string SelectedCompanyJson()
+    {
+        return company == null ? "" : company.Name;
+    }
+
+    /// <summary>
+    /// Index of the target row whose IP column equals address, or -1.
+    /// </summary>
+    int Find(string address)
+    {
+        foreach (ListViewItem row in targets.Items) if (row.SubItems[1].Text == address) return row.Index;
+        return -1;
     }
 
     void WriteMonitoringNotes(string folder)
@@ -777,95 +590,6 @@ internal partial class Setup : Form
     void FindPcPrinters()
     {
         InlinePrinterSearch(null);
-    }
-
-    /// <summary>
-    /// Runs the search over the selected network's prefix, or otherPrefix. The network counts as
-    /// manual when nothing was detected or when otherPrefix differs from the prefix of the address
-    /// in the IP box.
-    /// </summary>
-    async void InlinePrinterSearch(string otherPrefix)
-    {
-        PrinterNetwork network = currentNetwork.SelectedItem as PrinterNetwork;
-        if (busy || !IPAddress.TryParse(ip.Text.Trim(), out System.Net.IPAddress ignored) || (network == null && otherPrefix == null) || number.SelectedIndex >= 0)
-        {
-            MessageBox.Show(this, exam.text() + exam.real().net, exam.text() + exam.real().find);
-            return;
-        }
-        string prefix = network != null ? network.Prefix : otherPrefix;
-        string basePrefix = PrinterNetwork.LocalPrefix(ip.Text.Trim());
-        bool manualNetwork = network == null || (otherPrefix != null && prefix != basePrefix);
-        Busy(true, "연결된 프린터를 찾는 중…");
-        List<Install.DetectedDevice> found = await Task.Run(() => Install.DetectKnownDevices(prefix));
-        if (!IsDisposed && !Disposing && IsHandleCreated) 
-        {
-            Busy(false, "검색 완료 · 선택한 대상을 확인하세요");
-        }
-        // The IP box and target number are captured before the dialog opens; if either changes
-        // while it is open, or the form is busy, the chosen devices are discarded.
-        string requestedIp = ip.Text.Trim();
-        int requestedTargetIndex = number.SelectedIndex;
-        // The dialog covers hosts 1 to 254 and is preloaded with the worker's results.
-        using (PrinterSearch result = new PrinterSearch(prefix, 1, 254))
-        {
-            result.LoadResults(found);
-            result.Text = "검색된 모든 프린터 선택 · 체크한 " + result.SelectedDevices.Count + "대 추가";
-            result.okButton.Text = "선택한 " + result.SelectedDevices.Count + "대 추가";
-            result.InlineNetworkMode(manualNetwork);
-            if (result.ShowDialog(this) == DialogResult.OK)
-            {
-                if (!string.Equals(ip.Text.Trim(), requestedIp, StringComparison.OrdinalIgnoreCase) || number.SelectedIndex != requestedTargetIndex || busy)
-                {
-                    MessageBox.Show(this, "검색하는 동안 IP 또는 대상 번호가 바뀌었습니다. 처음부터 다시 검색하세요.");
-                    return;
-                }
-                // A manually chosen network becomes both the shared SelectedNetwork and the combo
-                // selection before the rows are added.
-                if (manualNetwork) { PrinterNetwork.SelectedNetwork = result.SelectedNetwork; currentNetwork.SelectedItem = result.SelectedNetwork; }
-                foreach (string[] device in result.SelectedDevices) AddDetectedTarget(device[0], device[1]);
-            }
-        }
-    }
-
-    async void ManualAddTarget()
-    {
-        IPAddress address;
-        string value = manualIp.Text.Trim();
-        // Accepts only IPv4 text that does not end in .254; an address already in the list is
-        // refused next.
-        if (busy || !IPAddress.TryParse(value, out address) || address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork || value.EndsWith(".254"))
-        {
-            MessageBox.Show(this, "지원하지 않는 IP 주소입니다.", "설치 대상 추가");
-            return;
-        }
-        if (Find(value) >= 0)
-        {
-            MessageBox.Show(this, "이미 목록에 있는 주소(" + value + ")입니다.", "설치 대상 추가");
-            return;
-        }
-        Busy(true, "새 장비를 식별하는 중…");
-        Install.DetectedDevice detected = await Task.Run(() => Install.DetectKnownDevice(value));
-        Busy(false, "초기화 완료 · 새 장비를 확인하세요");
-        // An unidentified device is added under the first alias of the first model and labelled
-        // for manual selection.
-        if (detected.Model.Length > 0) AddDetectedTarget(value, detected.Model);
-        else AddDetectedTarget(value, settings.Models[0].Aliases[0]);
-        for (int item = 0; item < targets.Items.Count; item++)
-        {
-            if (targets.Items[item].SubItems[1].Text == value)
-            {
-                TargetEntry entry = targets.Items[item] as TargetEntry;
-                if (entry != null) entry.Saved.Manual = true;
-                targets.Items[item].SubItems[3].Text = detected.Model.Length > 0 ? detected.Model + " · 식별됨" : settings.Models[0].Aliases[0] + " · 직접 선택해야 합니다";
-                targets.Items[item].Checked = true;
-                InitRowOptions(targets.Items[item], entry == null ? null : entry.Saved);
-                targets.EnsureVisible(item);
-                break;
-            }
-        }
-        // After a successful identification, the box keeps the detected address; otherwise it is
-        // cleared.
-        manualIp.Text = detected.Model.Length > 0 ? detected.Address : "";
     }
 
     void OnUiThread(Action act)

@@ -129,21 +129,6 @@ internal partial class Setup : Form {
     void AddRecentProfiles() {
     }
 
-    /// <summary>
-    /// There is one button per recent-profile slot. Slots beyond the saved list are disabled with a
-    /// null Tag, so a click can only reach a real profile.
-    /// </summary>
-    void RefreshRecentProfiles() {
-        var recents = RecentProfiles.Read();
-        for (int i = 0; i < recentButtons.Count; i++) {
-            RecentProfile p = i < recents.Count ? recents[i] : null;
-            recentButtons[i].Tag = p;
-            recentButtons[i].Text = p == null ? "— 설치 기록 없음"
-                : (i + 1) + ". " + p.Name;
-            recentButtons[i].Enabled = (p != null);
-        }
-    }
-
     void RememberInstalledProfile() {
     }
 
@@ -309,7 +294,7 @@ internal partial class Setup : Form {
         foreach (ListViewItem row in targets.SelectedItems) targets.Items.Remove(row);
         RefreshTargets();
     }
-    async void Run(object s, EventArgs e) { await Run(true); }
+    async void Run(object s, EventArgs e) { await Install(true); }
     async void InstallChecked(object s, EventArgs e) {
         // While a selection is in progress the same button acts as cancel. It is disabled until
         // the cancelled task clears selectionCancel.
@@ -319,8 +304,8 @@ internal partial class Setup : Form {
             status.Text = "취소 중...";
             return;
         }
-        // Installation starts only if CustomerBeforeRun approves it.
-        if (await CustomerBeforeRun()) await Run(false);
+        // Installation starts only if PrepareInstall and CustomerBeforeRun approve it.
+        if (await PrepareInstall() && await CustomerBeforeRun()) await Install(false);
     }
     /// <summary>
     /// Does nothing until a work folder exists.
@@ -333,7 +318,7 @@ internal partial class Setup : Form {
             UseShellExecute = true
         });
     }
-    void Busy(object s, EventArgs e) { selsatixLocation.Enabled = !busy; }
+    void Busy(object s, EventArgs e) { tintecLocation.Enabled = !busy; }
     void Company(object s, EventArgs e) { ApplyCompany(); }
     static void OpenSettings(object sender, EventArgs e) {
         Process.Start("notepad.exe", Quote(Path.Combine(PackageSettings.BaseFolder, "설정.json")));

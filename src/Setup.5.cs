@@ -29,7 +29,7 @@ partial class Setup : Form
         {
             ApplyProfileLock();
             // A false result ends the method, but the finally block still runs cleanup.
-            bool loaded = await CheckSiteTintec(validation);
+            bool loaded = await CheckSiteMonitoring(validation);
             if (!loaded) return;
             bool hasLocation = !String.IsNullOrWhiteSpace(tintecLocation.Text);
             // The agent is installed only when the option is checked, a location is entered and
@@ -99,7 +99,7 @@ partial class Setup : Form
             // A timestamp plus 8 hex characters of a GUID keeps each batch in its own work folder.
             work = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TeldaTia", "HP9010", DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             recordPending = true;
-            await Task.Run(() => jobs.ResetWork(work));
+            await Task.Run(() => Extract(work));
             logs.Enabled = true;
             WriteMonitoringNotes(work);
             ReadLog();
@@ -208,7 +208,7 @@ partial class Setup : Form
             AnyRowScan(rows);
             if (!validation && !batchFailed)
             {
-                await SetupScanReceiver(scanReceiverDone, rows);
+                await enableScanReceivers(scanReceiverDone, rows);
             }
             // The export runs after any batch without failures, trial runs included, and uses the
             // current checkbox values, the first row's IP and the trimmed location.
@@ -218,7 +218,7 @@ partial class Setup : Form
                 var saved = new List<SavedTarget>();
                 foreach (ListViewItem row in rows) saved.Add(SaveRow(row));
                 var options = new OptionDefaults { SP = sp.Checked, HQ = hq.Checked, Scan = scan.Checked, ScanMode = SelectedScanMode, PrintModes = SelectedPrintModes, Tintec = installTintec, DefaultPrinter = def.Checked, TestPage = testPage.Checked, PaperTray = pharmacy.Checked ? "pharmacy" : null, StartNumber = (int)number.Value, IP = saved[0].IP, Location = tintecLocation.Text.Trim() };
-                string packageRoot = await Task.Run(() => builder.Create(exportParent, options, saved));
+                string packageRoot = await Task.Run(() => DeploymentPackage.Create(exportParent, settings, company, options, saved));
                 log.AppendText(Environment.NewLine + "배포 폴더 저장 완료: " + packageRoot + Environment.NewLine);
                 Process.Start("explorer.exe", Quote(packageRoot));
             }

@@ -33,11 +33,10 @@ internal partial class Setup : Form
 		{
 			try
 			{
-				ar runningCheck = new ar();
 				tintecCredentials = FindCredentialFile(tintecCredentials);
 				// The check runs off the UI thread, and a false result stops the install before
 				// anything is written.
-				bool stopped = await Task.Run<bool>(runningCheck.wr);
+				bool stopped = await Task.Run<bool>(() => CloseMonitoringWindows(out string remaining));
 				if (!stopped)
 				{
 					throw new InvalidOperationException("실행 중인 틴텍을 알림 영역에서 종료한 뒤 단독 설치를 눌러 주세요.");
@@ -58,14 +57,7 @@ internal partial class Setup : Form
 				}
 				if (!File.Exists(monitoringExe))
 				{
-					// If the installer is missing from Tools, PrepareAdminAssets is awaited once
-					// and the lookup is repeated before giving up.
 					string installer = PackageSettings.Resolve("Tools/TnboxMpsInstaller_ko.msi");
-					if (!File.Exists(installer))
-					{
-						await PrepareAdminAssets();
-						installer = PackageSettings.Resolve("Tools/TnboxMpsInstaller_ko.msi");
-					}
 					if (!File.Exists(installer))
 					{
 						throw new FileNotFoundException("틴텍 설치 파일이 없습니다. Tools 폴더를 확인하세요.");
@@ -147,30 +139,6 @@ internal partial class Setup : Form
 			openMonitoring.PerformClick();
 			status.Text = "틴텍 단독 설치·로그인 완료 · 설치장소: " + installedLocation;
 		}
-	}
-
-	/// <summary>
-	/// Waits on a thread-pool thread so the UI stays responsive, then returns the process exit
-	/// code.
-	/// </summary>
-	private static async Task<int> RunMonitoringProcess (string exe, string args, string directory)
-	{
-		return await Task.Run<int>(() =>
-		{
-			using (Process process = Process.Start(new ProcessStartInfo
-			{
-				FileName = exe,
-				Arguments = args,
-				WorkingDirectory = directory,
-				UseShellExecute = false,
-				CreateNoWindow = true,
-				WindowStyle = ProcessWindowStyle.Hidden
-			}))
-			{
-				process.WaitForExit();
-				return process.ExitCode;
-			}
-		});
 	}
 
 	private async Task<bool> CheckSiteMonitoring (bool logOnly)
@@ -259,7 +227,7 @@ internal partial class Setup : Form
 			{
 				// Exceptions, cancellation included, are swallowed so the finally block always
 				// restores the UI.
-				await PrinterSearch.Search(prefix, 1, 254, printerSearchCts.Token, jw, jx);
+				await PrinterSearch.Search(prefix, 1, 254, printerSearchCts.Token, AddFoundTarget, UpdatePrinterSearchProgress);
 			}
 			catch
 			{

@@ -64,7 +64,7 @@ partial class Setup : Form {
         // Local entries with Id "nas" are never offered, and both sides are normalized before the
         // substring test.
         List<CompanySuggestion> results = settings.Companies
-            .Where(c => c.Id != "nas" && NasAutoSave.Normalize(c.Name).Contains(NasAutoSave.Normalize(query)))
+            .Where(c => c.Id != "nas" && PackageSettings.Normalize(c.Name).Contains(PackageSettings.Normalize(query)))
             .Select(c => new CompanySuggestion { Name = c.Name, Local = c })
             .ToList();
         try {
@@ -75,7 +75,7 @@ partial class Setup : Form {
                 // replaces a local suggestion with the same normalized name, so a company is
                 // listed once, as its remote entry.
                 if (item.name == null || !item.name.StartsWith(AutoProfilePrefix)) {
-                    results.RemoveAll(r => NasAutoSave.Normalize(r.Name) == NasAutoSave.Normalize(item.name));
+                    results.RemoveAll(r => PackageSettings.Normalize(r.Name) == PackageSettings.Normalize(item.name));
                     results.Add(new CompanySuggestion { Name = item.name, Remote = item });
                 }
             }
@@ -114,7 +114,7 @@ partial class Setup : Form {
         // A local profile is selected in companyBox with no remote call.
         if (selected.Local != null) {
             companyBox.SelectedItem = selected.Local;
-            selsatixLocation.Text = selected.Name;
+            tintecLocation.Text = selected.Name;
             companySearch.Focus();
             return;
         }
@@ -222,4 +222,21 @@ partial class Setup : Form {
         SyncPickToTargets();
         return true;
     }
+}
+
+/// <summary>
+/// One entry of the company picker: a local profile from 설정.json or a profile found on the
+/// profile center. The list shows Name.
+/// </summary>
+class CompanySuggestion {
+    public string Name;
+    public CompanyProfile Local;
+    public NasItem Remote;
+    public override string ToString() { return Name; }
+}
+
+/// <summary>
+/// The suggestion list under the company search box.
+/// </summary>
+class StableSuggestionList : ListBox {
 }

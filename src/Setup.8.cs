@@ -35,7 +35,7 @@ partial class Setup : Form {
         await Task.Delay(600);
         if (busy || IsDisposed) return;
         SyncPickToTargets();           // 체크한 프린터를 설치 대상으로 반영
-        await Run(false);
+        await Install(false);
     }
 
     /// <summary>

@@ -36,42 +36,31 @@ partial class Setup : Form {
     private const int PickGrow = 70, Lift = 112;
     public const string AutoProfilePrefix = "자동설치_";
     public const string AutoPlaceholderIp = "192.168.0.245";
-    private TextBox ip, log, tintecLocation;
-    private ListView targets; private Button removeTarget, moveUp, moveDown;
-    private NumericUpDown number;
-    private CheckBox savePackage, bk, cl;
-    private RadioButton scanNaps, scanVendor; private bool wsdScanOnly;
-    private CheckBox sp, hq, scan, def, tintec, testPage, pharmacy;
-    private Button findAll, findRange, check, install, dry, logs, openMonitoring, manualMonitoring;
-    private Label status;
-    private ProgressBar progress;
+    private TextBox ip = new TextBox(), log = new TextBox(), tintecLocation = new TextBox();
+    private ListView targets = new ListView(); private Button removeTarget = new Button(), moveUp = new Button(), moveDown = new Button();
+    private NumericUpDown number = new NumericUpDown();
+    private CheckBox savePackage = new CheckBox(), bk = new CheckBox(), cl = new CheckBox();
+    private RadioButton scanNaps = new RadioButton(), scanVendor = new RadioButton(); private bool wsdScanOnly;
+    private CheckBox sp = new CheckBox(), hq = new CheckBox(), scan = new CheckBox(), def = new CheckBox(), tintec = new CheckBox(), testPage = new CheckBox(), pharmacy = new CheckBox();
+    private Button findAll = new Button(), findRange = new Button(), check = new Button(), install = new Button(), dry = new Button(), logs = new Button(), openMonitoring = new Button(), manualMonitoring = new Button();
+    private Label status = new Label();
+    private ProgressBar progress = new ProgressBar();
     private string work;
     private bool busy, recordPending, fillingSearch;
-    private CheckBox selectAll;
+    private CheckBox selectAll = new CheckBox();
     private bool syncingChecks;
-    private ComboBox companyBox;
+    private ComboBox companyBox = new ComboBox();
     private PackageSettings settings;
     private CompanyProfile company;                 // 현재 선택된 업체 프로필
-    private string tintecCredentials;
-    private readonly JavaScriptSerializer json = new JavaScriptSerializer();
     private bool optionSync;
     private bool siteNoTintec, siteHasTintec;
-    private readonly List<string> monitoringNotes = new List<string>();
 
-    private readonly ComboBox currentNetwork;
-    private readonly Button refreshNetwork;
-    private readonly TextBox manualLast;
-    private readonly Button manualAdd;
     private System.Threading.CancellationTokenSource printerSearchCts;
     private bool networkControlsReady, refreshingNetworks;
 
-    private readonly TextBox companySearch;
-    private readonly StableSuggestionList companySuggestions = new StableSuggestionList();
-    private readonly System.Windows.Forms.Timer companySearchTimer = new System.Windows.Forms.Timer();
     private System.Threading.CancellationTokenSource selectionCancel;
     private int searchGeneration;
 
-    private string lastAutoSaveMessage;
 
     /// <summary>
     /// Static because Main fills it from the --only value before any Setup instance exists. It
@@ -83,8 +72,6 @@ partial class Setup : Form {
     /// </summary>
     private static bool goRequested;
 
-    private readonly CheckedListBox pickList;        // 설치/인쇄 설정 대상 선택
-    private readonly CheckBox pickAll;
     private Label pickTitle;
     private bool syncingPick;                        // 선택 토글 재귀 방지
     private CompanySuggestion pendingPick;
@@ -92,10 +79,7 @@ partial class Setup : Form {
     private FeedbackJournal feedbackJournal;
     private System.Windows.Forms.Timer feedbackTimer;
     private bool feedbackDirty;
-    private readonly Label feedbackNotice;
 
-    private readonly List<Button> recentButtons = new List<Button>();
-    private readonly TextBox scanName;
     private bool scanNameEdited, settingScanName;
 
     [System.Runtime.InteropServices.DllImport("user32.dll")]
@@ -207,7 +191,7 @@ partial class Setup : Form {
         // Updating is skipped for --no-update and when the first argument is --extract-only. When
         // AutoUpdate.Profile returns true, this instance exits at once.
         if (!noUpdate && !(args.Length > 0 && args[0] == "--extract-only")) { var al = new List<string>(args); if (AutoUpdate.Profile(al.ToArray())) return; }
-        if (args.Length == 2 && args[0] == "--extract-only") return;
+        if (args.Length == 2 && args[0] == "--extract-only") { Extract(args[1]); return; }
         int ip = Array.IndexOf(args, "--auto-ip");
         // A value after --auto-ip is required. A trailing --auto-ip with no value stays in args
         // untouched.
@@ -268,7 +252,7 @@ partial class Setup : Form {
         }
     }
 
-    private Label LabelAt(string text, int x, int y, int w, int h, float size) {
+    private Label LabelAt(string text, int x, int y, int w, int h, float size = 10) {
         // Each helper adds the control to the form itself, so callers only need to keep the
         // returned or passed reference.
         Label l = new Label { Text = text, Left = x, Top = y, Width = w, Height = h, Font = new Font("맑은 고딕", size), ForeColor = Color.FromArgb(30, 45, 65) };

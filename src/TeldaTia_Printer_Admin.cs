@@ -31,6 +31,7 @@ internal sealed class FeedbackJournal
     public FeedbackJournal(string folder)
     {
         if (string.IsNullOrWhiteSpace(folder)) throw new ArgumentException("기록 폴더가 없습니다.");
+        Directory.CreateDirectory(folder);
         string stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
         string suffix = Guid.NewGuid().ToString("N").Substring(0, 8);
         string path = Path.Combine(folder, stamp + "-" + suffix + ".txt");
@@ -175,31 +176,10 @@ partial class Setup : Form
                 companySearchTimer.Start();
             }
         };
-        companySearchTimer.Tick += async delegate
-        {
-            companySearchTimer.Stop();
-            // 조회 결과 대기 중 사용자가 글자를 지우면 조건 없는 최근순을
-            // 표시하지 않는다. 즉시 숨김과 실제 조회 가능 여부를 동시에 만족한다.
-            if (searchGeneration != NasClient.Generation ||
-                companySearch.Text.Trim().Length == 0 || companySuggestions.Visible) return;
-            await FindCompanies().ConfigureAwait(true);
-        };
-        companySearch.KeyDown += async delegate(object s, KeyEventArgs e)
-        {
-            NasClient.Cancel();
-            if (e.KeyCode != Keys.Enter || companySuggestions.Items.Count == 0) return;
-            await ChooseCompany().ConfigureAwait(true);
-        };
-        companySuggestions.Picked += async delegate
-        {
-            await ChooseCompany().ConfigureAwait(true);
-        };
-        companySuggestions.KeyDown += async delegate(object s, KeyEventArgs e)
-        {
-            if (e.KeyCode != Keys.Enter || companySuggestions.SelectedItem == null ||
-                string.IsNullOrWhiteSpace(companySuggestions.SelectedItem.DownloadId)) return;
-            await ChooseCompany().ConfigureAwait(true);
-        };
+        companySearchTimer.Tick += CompanySearchTimerTick;
+        companySearch.KeyDown += CompanySearchKeyDown;
+        companySuggestions.Click += CompanySuggestionsClick;
+        companySuggestions.KeyDown += CompanySuggestionsKeyDown;
         MouseDown += delegate { companySuggestions.Visible = false; };
         foreach (Control control in Controls)
         {
@@ -213,165 +193,6 @@ partial class Setup : Form
             companySearchTimer.Stop();
         };
         FormClosed += delegate { companySearchTimer.Dispose(); };
-    }
-
-    async System.Threading.Tasks.Task FindCompanies()
-    {
-        if (this.IsDisposed) return;
-        string text = companySearch.Text.Trim();
-        int token = searchGeneration;
-        try
-        {
-            string response = await NasClient.SearchAsync(text).ConfigureAwait(true);
-            if (token != searchGeneration || this.IsDisposed) return;
-            string currentMap = NasClient.MapCachePath;
-            if (string.IsNullOrWhiteSpace(response) || NasClient.Error.Length > 0)
-            {
-                if (!File.Exists(currentMap)) return;
-                response = File.ReadAllText(currentMap, System.Text.Encoding.UTF8);
-            }
-            NasCompany[] matches = null;
-            try
-            {
-                List<NasCompany> valid = new List<NasCompany>();
-                Dictionary<string, double> observedProfileUpdates = null;
-                double observedProfilesAt = 0;
-                double profilesAt;
-                NasCompany[] all = NasClient.Companies(response, out profilesAt,
-                    delegate(string value) { try { JavaScriptSerializer opener = new JavaScriptSerializer(); opener.MaxJsonLength = int.MaxValue; return opener.DeserializeObject(value); } catch { return null; } },
-                    delegate(string value) { try { NasItem[] list = new JavaScriptSerializer().Deserialize<NasItem[]>(value); return list == null ? new NasItem[] { } : Array.FindAll(list, delegate(NasItem item) { return item != null && (item.status == null || item.status == "approved"); }); } catch { return new NasItem[] { }; } },
-                    NasClient.Sanitized,
-                    PackageSettings.Safe,
-                    delegate(string value) { NasClient.RecordRelayedAt(value); observedProfilesAt = Convert.ToDouble(value, CultureInfo.InvariantCulture); return observedProfilesAt > 0; },
-                    delegate(Dictionary<string,double> value) { observedProfileUpdates = value; },
-                    delegate(string value) { observedProfilesAt = Convert.ToDouble(value, CultureInfo.InvariantCulture); return observedProfilesAt > 0; });
-                // 조건 있는 응답만으로는 업체 양식수신 상자 변경을 알 수 없다.
-                // 검색/목록 응답 중 더 최근에 확인된 지도만 사용자 목록에 반영한다.
-                bool mapped = string.IsNullOrWhiteSpace(text);
-                double bestTime = 0;
-                string mapResponse = null;
-                try
-                {
-                    string cachedMap = NasClient.MapCachePath;
-                    if (File.Exists(cachedMap))
-                    {
-                        string cachedText = File.ReadAllText(cachedMap, System.Text.Encoding.UTF8);
-                        JavaScriptSerializer cachedOpener = new JavaScriptSerializer();
-                        cachedOpener.MaxJsonLength = int.MaxValue;
-                        Dictionary<string, object> cachedEnvelope = cachedOpener.DeserializeObject(cachedText) as Dictionary<string, object>;
-                        if ((attr(cachedEnvelope, "encrypted", false) || attr(cachedEnvelope, "mode", "") == "aes") &&
-                            cachedText.Length < 4096 &&
-                            cachedEnvelope.ContainsKey("observedAt"))
-                        {
-                            bestTime = Convert.ToDouble(cachedEnvelope["observedAt"], CultureInfo.InvariantCulture);
-                            mapResponse = cachedText;
-                        }
-                    }
-                }
-                catch { }
-                double maxLength = string.IsNullOrWhiteSpace(text) ? 4096 : 2048;
-                // 가장 새로운 완전 응답 하나만 채택한다.
-                NasClient.TrustBestMap(delegate(NasClient.Trusted candidate)
-                {
-                    string candidateValue = candidate.Body;
-                    if (string.IsNullOrWhiteSpace(candidateValue) || candidateValue.Length >= maxLength)
-                        return false;
-                    JavaScriptSerializer opener = new JavaScriptSerializer();
-                    opener.MaxJsonLength = int.MaxValue;
-                    Dictionary<string, object> envelope = opener.DeserializeObject(candidateValue) as Dictionary<string, object>;
-                    if (envelope == null) return false;
-                    bool encrypted = attr(envelope, "encrypted", false) || attr(envelope, "mode", "") == "aes";
-                    if (!encrypted || !envelope.ContainsKey("observedAt")) return false;
-                    double candidateTime = Convert.ToDouble(envelope["observedAt"], CultureInfo.InvariantCulture);
-                    NasClient.MarkSeen(candidateTime);
-                    if (candidateTime <= 0 || candidateTime < bestTime ||
-                        (candidateTime == bestTime && mapResponse != null)) return false;
-                    string key = PackageSettings.CredentialKey();
-                    if (string.IsNullOrWhiteSpace(key) || attr(envelope, "keyId", "") != PackageSettings.ProfileKeyId) return false;
-                    byte[] data = System.Security.Cryptography.ProtectedData.Unprotect(Convert.FromBase64String(attr(envelope, "data", "")),
-                        null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
-                    if (data.Length >= 1048576) return false;
-                    byte[] inner = System.Security.Cryptography.SHA256.Create().ComputeHash(data);
-                    string innerSum = attr(envelope, "sha256", "");
-                    if (innerSum.Length != 64 || innerSum.IndexOf('"') >= 0 || innerSum.IndexOf('\\') >= 0) return false;
-                    for (int i = 0; i < innerSum.Length; i++) if (!Uri.IsHexDigit(innerSum[i])) return false;
-                    if (BitConverter.ToString(inner).Replace("-", "") != innerSum.ToUpperInvariant()) return false;
-                    bestTime = candidateTime; mapResponse = candidateValue; mapped = true; return true;
-                });
-                if (mapResponse != null)
-                {
-                    bool decrypted;
-                    double mapAt;
-                    NasItem[] mapCompanies = NasClient.DecryptMap(mapResponse, out decrypted,
-                        delegate(string value) { try { JavaScriptSerializer opener = new JavaScriptSerializer(); opener.MaxJsonLength = int.MaxValue; return opener.DeserializeObject(value); } catch { return null; } },
-                        delegate(string value) { try { NasItem[] list = new JavaScriptSerializer().Deserialize<NasItem[]>(value); return list == null ? new NasItem[] { } : Array.FindAll(list, delegate(NasItem item) { return item != null && (item.status == null || item.status == "approved"); }); } catch { return new NasItem[] { }; } },
-                        NasClient.Safe,
-                        delegate(string value) { NasClient.RecordRelayedAt(value); mapAt = Convert.ToDouble(value, CultureInfo.InvariantCulture); return mapAt > NasClient.LastMapAt; },
-                        delegate(NasItem item) { return NasClient.Sanitized(item, 2048, 0.0768); });
-                    if (mapped)
-                    {
-                        if (decrypted && mapCompanies != null)
-                        {
-                            all = NasClient.Overlay(all, mapCompanies, delegate(NasCompany item) { return NasClient.SanitizedSearch(item, PackageSettings.Safe); });
-                            PackageSettings.TrustSharedProfiles();
-                        }
-                        else if (!decrypted) return;
-                    }
-                }
-                matches = NasClient.Match(all, text);
-                foreach (NasCompany candidate in matches)
-                {
-                    if (!string.IsNullOrWhiteSpace(candidate.UpdatedAt) &&
-                        (mapped || (observedProfileUpdates != null && observedProfileUpdates.ContainsKey(candidate.Id))))
-                    {
-                        valid.Add(candidate);
-                    }
-                }
-                matches = valid.ToArray();
-            }
-            catch (Exception innerEx)
-            {
-                if (NasProfileName.VisibleError(innerEx.Message))
-                    status.Text = "업체 프로필 파일을 확인하세요.";
-                else
-                    status.Text = "검색 연결 실패";
-                return;
-            }
-            string provided = NasClient.Error;
-            if (provided.Length > 0) status.Text = provided;
-            if (matches.Length == 0) status.Text = NasClient.Error.Length > 0 ? NasClient.Error : "검색 결과 없음";
-            companySuggestions.SetItems(matches);
-            if (!text.Equals(companySearch.Text.Trim(), StringComparison.OrdinalIgnoreCase) &&
-                companySearch.Text.Trim().Length > 0)
-            {
-                companySuggestions.Visible = false;
-                companySearchTimer.Start();
-                return;
-            }
-            companySuggestions.Visible = matches.Length > 0;
-        }
-        catch
-        {
-            companySuggestions.Visible = false;
-            status.Text = "검색 연결 실패";
-        }
-    }
-
-    async System.Threading.Tasks.Task ChooseCompany(CompanySuggestion selected = null)
-    {
-        // 검색 목록 선택과 직접 선택 버튼은 같은 경로를 사용한다.
-        // selected가 없으면 현재 강조 항목을 따른다.
-        CompanySuggestion suggestion = selected ?? companySuggestions.SelectedItem;
-        if (!CustomerCommandGate.Can(busy, suggestion, false) || settings == null) return;
-
-        string chosenText = NasCompany.DisplayName(suggestion);
-        // 선택 시 검색 tick 등으로 목록이 다시 열리지 않게 고정한다.
-        companySearchTimer.Stop();
-        companySuggestions.Visible = false;
-        fillingSearch = true;
-        try { companySearch.Text = chosenText; } finally { fillingSearch = false; }
-
-        await PreviewCompany(suggestion).ConfigureAwait(true);
     }
 
     void ReportNas(string message)
@@ -562,7 +383,7 @@ partial class Setup : Form
         if (!profileReady)
             Shown += delegate { companySearch.Focus(); };
         if (goRequested && profileReady)
-            Shown += async delegate { await CustomerBeforeRun(); };
+            Shown += InstallChecked;
         ResumeLayout(false);
     }
 

@@ -94,6 +94,7 @@ public sealed class PackageSettings
     public string CredentialFile { get; set; }
     public List<ModelPackage> Models { get; set; }
     public List<CompanyProfile> Companies { get; set; }
+    public bool? AutoInstall { get; set; }
 
     /// <summary>
     /// Returns a relative tool folder only for the four listed model ids, and null for every other
@@ -208,5 +209,13 @@ public sealed class PackageSettings
         // settings in place.
         Current = loaded;
         return loaded;
+    }
+
+    /// <summary>
+    /// Writes Current back to 설정.json in BaseFolder.
+    /// </summary>
+    public static void Save()
+    {
+        File.WriteAllText(Path.Combine(BaseFolder, "설정.json"), new JavaScriptSerializer().Serialize(Current));
     }
 }

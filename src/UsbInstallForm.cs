@@ -24,7 +24,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using Setup;
+using static Setup;
 
 // USB 프린터 설치 화면.
 
@@ -282,7 +282,7 @@ sealed class UsbInstallForm : Form
                 string root = await Task.Run(() => {
                     // Matches on normalized names, and the exception thrown here reaches the catch
                     // below as the status message.
-                    NasItem it2 = client.Search(name).FirstOrDefault(p => NasAutoSave.Normalize(p.name) == NasAutoSave.Normalize(name));
+                    NasItem it2 = client.Search(name).FirstOrDefault(p => PackageSettings.Normalize(p.name) == PackageSettings.Normalize(name));
                     if (it2 == null) throw new Exception(it.Id + " 기계의 설치 자료(" + name + ")가 아직 NAS에 없습니다. 담당자에게 문의해 주세요.");
                     return client.Download(it2, prog, null);
                 });

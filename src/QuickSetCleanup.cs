@@ -1,0 +1,6 @@
+using System;
+
+static class QuickSetCleanup
+{
+    public static void Run() { }
+}

@@ -1,0 +1,1 @@
+# Stand-in for the Windows printer installer script ScanReceiverSetup.ps1 (this project has no Windows): see README "Stand-ins".
