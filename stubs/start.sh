@@ -1,0 +1,17 @@
+#!/usr/bin/env bash
+# Starts the stand-ins in the background (each only when its port is not already answering); their
+# logs go to /tmp/lannedor-stubs. Run stubs/setup.sh once before.
+set -u
+here=$(cd "$(dirname "$0")" && pwd)
+logs=/tmp/lannedor-stubs; mkdir -p $logs
+up() { (exec 3<>/dev/tcp/$1/$2) 2>/dev/null; }
+wait_up() { for i in $(seq 1 50); do up $1 $2 && return 0; sleep 0.2; done; echo "stand-in on $1:$2 did not start" >&2; return 1; }
+if [ -f $here/center/center.py ] && ! up 127.0.0.1 5443; then
+    nohup python3 $here/center/center.py > $logs/center.log 2>&1 &
+    wait_up 127.0.0.1 5443
+fi
+if [ -f $here/printer/printer.py ] && ! up 127.0.0.2 9100; then
+    nohup python3 $here/printer/printer.py > $logs/printer.log 2>&1 &
+    wait_up 127.0.0.2 9100
+fi
+exit 0
