@@ -1,9 +1,10 @@
 #!/usr/bin/env bash
 # Starts the stand-ins in the background (each only when its port is not already answering); their
-# logs go to /tmp/lannedor-stubs. Run stubs/setup.sh once before.
+# logs go to /tmp/lannedor-stubs/<network namespace or main>. Run stubs/setup.sh once before.
 set -u
 here=$(cd "$(dirname "$0")" && pwd)
-logs=/tmp/lannedor-stubs; mkdir -p $logs
+logs=/tmp/lannedor-stubs/$(ip netns identify $$ 2>/dev/null | grep . || echo main); mkdir -p $logs
+export JOBS_DIR=$logs/jobs
 up() { (exec 3<>/dev/tcp/$1/$2) 2>/dev/null; }
 wait_up() { for i in $(seq 1 50); do up $1 $2 && return 0; sleep 0.2; done; echo "stand-in on $1:$2 did not start" >&2; return 1; }
 if [ -f $here/center/center.py ] && ! up 127.0.0.1 5443; then
