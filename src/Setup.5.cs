@@ -134,7 +134,9 @@ partial class Setup : Form
                 // is 2. The agent is therefore installed once, after all other printers succeed.
                 request.Add("Tintec", installTintec && success == rows.Count - 1); request.Add("TintecLocation", loginLocation); request.Add("TintecCredentialPath", tintecCredentials); request.Add("TintecIPFile", Path.Combine(work, "틴텍_등록대상IP.txt"));
                 request.Add("Default", RowFlag(row, ColDef)); request.Add("TestPage", RowFlag(row, ColTest)); request.Add("PharmacyTrays", pharmacy.Checked);
-                request.Add("UserSid", WindowsIdentity.GetCurrent().User.Value);
+                // Mono has no Windows SIDs (WindowsIdentity.User throws there): the script then gets "".
+                string userSid; try { userSid = WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { userSid = ""; }
+                request.Add("UserSid", userSid);
                 // request2 refers to the same dictionary as request, so ProfileMonitoring is added
                 // to every row's config, not just the last.
                 var request2 = request;
