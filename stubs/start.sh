@@ -15,4 +15,10 @@ if [ -f $here/printer/printer.py ] && ! up 127.0.0.2 9100; then
     nohup python3 $here/printer/printer.py > $logs/printer.log 2>&1 &
     wait_up 127.0.0.2 9100
 fi
+# A namespace with only loopback gets a LAN address on a veth pair, so the program finds this PC's
+# address (Receiver.LocalIps skips loopback), e.g. for the Canon address-book entry.
+if ! ip -4 -o addr show scope global 2>/dev/null | grep -q .; then
+    ip link add lannedor0 type veth peer name lannedor1 && ip addr add 10.77.0.10/24 dev lannedor0 \
+        && ip link set lannedor1 up && ip link set lannedor0 up
+fi
 exit 0
