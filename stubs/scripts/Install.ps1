@@ -41,6 +41,8 @@ function Resolve-Data([string]$relative) {
 try {
     $cfg = Get-Content -LiteralPath $ConfigPath -Raw -Encoding utf8 | ConvertFrom-Json
 } catch { Finish $false ('설치 요청을 읽지 못했습니다: ' + $_.Exception.Message) }
+# Folders come as Windows paths, where the backslash separates folders too.
+foreach ($k in 'DataRoot', 'SharedRoot') { if ($cfg.$k) { $cfg.$k = ([string]$cfg.$k).Replace('\', '/') } }
 $ip = [string]$cfg.IP
 $modes = @($cfg.PrintModes)
 Log ('━━ ' + $(if ($ValidateOnly) { '모의 점검' } else { '설치' }) + " 시작 · $($cfg.Number)번 · $ip · 인쇄 " + $(if ($modes.Count) { $modes -join '/' } else { '없음' }) + ' · 스캔 ' + $(if ($cfg.Scan) { $cfg.ScanMode } else { '안 함' }))

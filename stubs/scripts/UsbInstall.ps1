@@ -18,6 +18,8 @@ param(
 )
 $ErrorActionPreference = 'Stop'
 $cfg = Get-Content -LiteralPath $ConfigPath -Raw -Encoding utf8 | ConvertFrom-Json
+# Folders come as Windows paths, where the backslash separates folders too.
+foreach ($k in 'DataRoot', 'SharedRoot') { if ($cfg.$k) { $cfg.$k = ([string]$cfg.$k).Replace('\', '/') } }
 function Log([string]$text) { Add-Content -LiteralPath $cfg.LogPath -Value ('[{0:HH:mm:ss}] {1}' -f (Get-Date), $text) -Encoding utf8 }
 function Write-Result($result) { $result | ConvertTo-Json -Depth 5 | Set-Content -LiteralPath $cfg.ResultPath -Encoding utf8 }
 function Normalize([string]$value) {
