@@ -14,14 +14,6 @@ command -v pwsh >/dev/null || dotnet tool install -g PowerShell --version 7.6.10
 for h in profiles.example heartbeat.example updates.example; do
     grep -q " $h\$" /etc/hosts || echo "127.0.0.1 $h" >> /etc/hosts
 done
-# Windows program stand-ins: Mono's system folder is empty, so these names are looked up on PATH;
-# "WindowsPowerShell\v1.0\powershell.exe" is found there under its literal name and then opened
-# with slashes, so it is linked both ways.
-for f in explorer.exe notepad.exe msiexec.exe; do ln -sf $here/windows/$f /usr/local/bin/$f; done
-mkdir -p /usr/local/bin/WindowsPowerShell/v1.0
-ln -sf $here/windows/powershell.exe /usr/local/bin/WindowsPowerShell/v1.0/powershell.exe
-ln -sf $here/windows/powershell.exe '/usr/local/bin/WindowsPowerShell\v1.0\powershell.exe'
-mkdir -p /var/lib/lannedor-stubs && ln -sf $here/windows/usb-devices.json /var/lib/lannedor-stubs/usb-devices.json  # USB printers "attached" (UsbInstall.ps1)
 # One certificate for the three centers, signed by a CA made on this machine and trusted here.
 tls=/var/lib/lannedor-stubs
 if [ ! -f $tls/server.crt ]; then
@@ -33,3 +25,11 @@ if [ ! -f $tls/server.crt ]; then
     cp ca.crt /usr/local/share/ca-certificates/lannedor-stubs.crt
     update-ca-certificates >/dev/null 2>&1
 fi
+# Windows program stand-ins: Mono's system folder is empty, so these names are looked up on PATH;
+# "WindowsPowerShell\v1.0\powershell.exe" is found there under its literal name and then opened
+# with slashes, so it is linked both ways.
+for f in explorer.exe notepad.exe msiexec.exe; do ln -sf $here/windows/$f /usr/local/bin/$f; done
+mkdir -p /usr/local/bin/WindowsPowerShell/v1.0
+ln -sf $here/windows/powershell.exe /usr/local/bin/WindowsPowerShell/v1.0/powershell.exe
+ln -sf $here/windows/powershell.exe '/usr/local/bin/WindowsPowerShell\v1.0\powershell.exe'
+mkdir -p /var/lib/lannedor-stubs && ln -sf $here/windows/usb-devices.json /var/lib/lannedor-stubs/usb-devices.json  # USB printers "attached" (UsbInstall.ps1)
