@@ -185,6 +185,38 @@ public class InstallRunTests : IDisposable
         }
     }
 
+    /// <summary>A tray beat of another PC on this net (the heartbeat center stand-in keeps it).</summary>
+    static void Beat(string pc, bool monitoring)
+    {
+        using (var wc = new System.Net.WebClient())
+        {
+            wc.Headers["X-SDS-Beat"] = "test"; wc.Headers["Content-Type"] = "application/json";
+            wc.UploadString("https://heartbeat.example:5443/api/heartbeat", "{\"pc\":\"" + pc + "\",\"name\":\"SCAN-099\",\"printers\":[],\"tintec\":{\"installed\":" + (monitoring ? "true" : "false") + ",\"running\":" + (monitoring ? "true" : "false") + "}}");
+        }
+    }
+
+    [Fact]
+    public void AMonitoringPcAlreadyRunningOnTheSiteMeansOnlyPrintersAreInstalled()
+    {
+        Beat("SITE-MON-PC", true);
+        try
+        {
+            string dir = Profile(Target("127.0.0.2", Hp), ", \"Tintec\": true", tools: true);
+            using (var dialogs = new Dialogs())
+            using (Setup form = Run(dir, dialogs))
+            {
+                Assert.Equal("완료 · 1 / 1대 설치", ((Label)Field(form, "status")).Text);
+                string log = ((TextBox)Field(form, "log")).Text;
+                Assert.Contains("모니터링 확인: SITE-MON-PC · 동작 중 (같은 업체·장소)", log);
+                Assert.Contains("이미 동작 중인 PC 가 있어 이 PC 에는 모니터링을 설치하지 않습니다 (프린터만 설치)", log);
+                Assert.Equal(false, Read(Path.Combine((string)Field(form, "work"), "config-1.json"))["Tintec"]);
+                Assert.Empty(dialogs.Seen);
+                form.Close();
+            }
+        }
+        finally { Beat("SITE-MON-PC", false); }
+    }
+
     [Fact]
     public void WithoutAnAccountOnTheCenterOnlyThePrintersAreInstalled()
     {
