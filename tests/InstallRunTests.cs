@@ -121,6 +121,7 @@ public class InstallRunTests : IDisposable
     public void GoInstallsTheProfilePrintersAndRegistersTheScanReceiver()
     {
         string dir = Profile(Target("127.0.0.2", Hp, scan: true) + "," + Target("127.0.0.5", Hp));
+        File.Delete(Receiver);
         using (var dialogs = new Dialogs())
         using (Setup form = Run(dir, dialogs))
         {
