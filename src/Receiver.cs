@@ -1735,7 +1735,7 @@ internal sealed class Receiver
     }
 
     // 같은 이름의 파일이 있으면 _2, _3 … 을 붙인 이름
-    static string Unique(string path)
+    internal static string Unique(string path)
     {
         // If "scan.pdf" exists, "scan_2.pdf" is tried, then "scan_3.pdf", and so on, and the first
         // free name is returned.
