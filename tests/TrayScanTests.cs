@@ -110,32 +110,47 @@ public class TrayScanTests
     [Fact]
     public void TrayReloadsOnItsEventAndEndsOnExit()
     {
-        string name = "T-EV-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        WriteConfig(new { DisplayName = name, SaveFolder = Folder(), Printers = new[] { "127.0.0.5", "127.0.0.2" }, FtpEnabled = false });
-        var tray = new Thread(ScanTray.Run);
-        tray.SetApartmentState(ApartmentState.STA);
-        tray.Start();
-        try
+        // Mono's Windows Forms posts every SynchronizationContext message to the thread that first
+        // made one in the AppDomain (here, whichever test showed a form first), so the tray runs in
+        // a fresh AppDomain where its own thread is that first one, as in the program.
+        var domain = AppDomain.CreateDomain("tray", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
+        var run = (TrayRun)domain.CreateInstanceAndUnwrap(typeof(TrayRun).Assembly.FullName, typeof(TrayRun).FullName);
+        Assert.Equal("", run.ReloadThenExit());
+    }
+
+    public class TrayRun : MarshalByRefObject
+    {
+        public string ReloadThenExit()
         {
-            EventWaitHandle reload = null, exit = null;
-            WaitFor(() => EventWaitHandle.TryOpenExisting(ScanTray.ReloadEvent, out reload) && EventWaitHandle.TryOpenExisting(ScanTray.ExitEvent, out exit));
-            WaitFor(() => Subscribed("127.0.0.5", name) && Subscribed("127.0.0.2", name));
-            Assert.True(ScanTray.IsRunning());
-            // 127.0.0.5 is taken out of the file: the Reload event unsubscribes it, 127.0.0.2 stays.
-            WriteConfig(new { DisplayName = name, SaveFolder = Folder(), Printers = new[] { "127.0.0.2" }, FtpEnabled = false });
-            reload.Set();
-            WaitFor(() => !Subscribed("127.0.0.5", name));
-            WaitFor(() => Subscribed("127.0.0.2", name));
-            exit.Set();
-            Assert.True(tray.Join(30000));
-            Assert.False(ScanTray.IsRunning());
-            Assert.False(Subscribed("127.0.0.2", name));
-        }
-        finally
-        {
-            EventWaitHandle left;
-            if (tray.IsAlive && EventWaitHandle.TryOpenExisting(ScanTray.ExitEvent, out left)) { left.Set(); tray.Join(30000); }
-            File.Delete(ConfigPath);
+            string name = "T-EV-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            WriteConfig(new { DisplayName = name, SaveFolder = Folder(), Printers = new[] { "127.0.0.5", "127.0.0.2" }, FtpEnabled = false });
+            var tray = new Thread(ScanTray.Run);
+            tray.SetApartmentState(ApartmentState.STA);
+            tray.Start();
+            try
+            {
+                EventWaitHandle reload = null, exit = null;
+                WaitFor(() => EventWaitHandle.TryOpenExisting(ScanTray.ReloadEvent, out reload) && EventWaitHandle.TryOpenExisting(ScanTray.ExitEvent, out exit));
+                WaitFor(() => Subscribed("127.0.0.5", name) && Subscribed("127.0.0.2", name));
+                Assert.True(ScanTray.IsRunning());
+                // 127.0.0.5 is taken out of the file: the Reload event unsubscribes it, 127.0.0.2 stays.
+                WriteConfig(new { DisplayName = name, SaveFolder = Folder(), Printers = new[] { "127.0.0.2" }, FtpEnabled = false });
+                reload.Set();
+                WaitFor(() => !Subscribed("127.0.0.5", name));
+                WaitFor(() => Subscribed("127.0.0.2", name));
+                exit.Set();
+                Assert.True(tray.Join(30000), "tray still running after the Exit event");
+                Assert.False(ScanTray.IsRunning());
+                Assert.False(Subscribed("127.0.0.2", name));
+                return "";
+            }
+            catch (Exception e) { return e.ToString(); }
+            finally
+            {
+                EventWaitHandle left;
+                if (tray.IsAlive && EventWaitHandle.TryOpenExisting(ScanTray.ExitEvent, out left)) { left.Set(); tray.Join(30000); }
+                File.Delete(ConfigPath);
+            }
         }
     }
 
