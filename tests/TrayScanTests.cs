@@ -135,13 +135,17 @@ public class TrayScanTests
                 Assert.True(ScanTray.IsRunning());
                 // 127.0.0.5 is taken out of the file: the Reload event unsubscribes it, 127.0.0.2 stays.
                 WriteConfig(new { DisplayName = name, SaveFolder = Folder(), Printers = new[] { "127.0.0.2" }, FtpEnabled = false });
+                Func<string> notify2 = () => Regex.Match(Control("wsd", "127.0.0.2"), "\"name\": \"" + name + "\", \"notify\": \"([^\"]+)").Groups[1].Value;
+                string before = notify2();
                 reload.Set();
                 WaitFor(() => !Subscribed("127.0.0.5", name));
-                WaitFor(() => Subscribed("127.0.0.2", name));
+                WaitFor(() => notify2() != before && notify2() != "");   // 127.0.0.2 subscribed again,
+                string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scan-receiver.log"), now = notify2();
+                WaitFor(() => File.ReadAllText(log).Contains("알림주소=" + now));   // and the tray holds it
                 exit.Set();
                 Assert.True(tray.Join(30000), "tray still running after the Exit event");
-                Assert.False(ScanTray.IsRunning());
-                Assert.False(Subscribed("127.0.0.2", name));
+                Assert.False(ScanTray.IsRunning(), "mutex still held");
+                Assert.False(Subscribed("127.0.0.2", name), "still subscribed: " + Control("wsd", "127.0.0.2"));
                 return "";
             }
             catch (Exception e) { return e.ToString(); }
@@ -238,6 +242,25 @@ public class TrayScanTests
         // The closing delimiter ends the parts; the CRLF before a delimiter is not part of the body.
         var parts = ((IEnumerable<byte[]>)Call("Multipart", Encoding.ASCII.GetBytes("--B\r\nX\r\n--B--\r\n--B\r\nY\r\n"), "B")).ToList();
         Assert.Equal(new[] { "X" }, parts.Select(p => Encoding.ASCII.GetString(p)));
+    }
+
+    [Fact]
+    public void PdfPagesTakeSizeAndColoursFromTheJpegHeaders()
+    {
+        // Headers only: JFIF at 100 dots/cm (254 dpi) then SOF0 1270 x 2540, one component; SOF2
+        // without JFIF (300 dpi), three components.
+        byte[] gray = { 0xFF, 0xD8, 0xFF, 0xE0, 0, 16, (byte)'J', (byte)'F', (byte)'I', (byte)'F', 0, 1, 1, 2, 0, 100, 0, 100, 0, 0,
+                        0xFF, 0xC0, 0, 11, 8, 0x09, 0xEC, 0x04, 0xF6, 1, 1, 0x11, 0, 0xFF, 0xD9 };
+        byte[] rgb = { 0xFF, 0xD8, 0xFF, 0xC2, 0, 17, 8, 0x01, 0x2C, 0x02, 0x58, 3, 1, 0x11, 0, 2, 0x11, 0, 3, 0x11, 0, 0xFF, 0xD9 };
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pdf");
+        PdfWriter.WriteJpegs(path, new List<byte[]> { gray, rgb });
+        string pdf = Encoding.ASCII.GetString(File.ReadAllBytes(path));
+        Assert.Contains("/MediaBox [0 0 360 720]", pdf);
+        Assert.Contains("/Width 1270 /Height 2540 /ColorSpace /DeviceGray", pdf);
+        Assert.Contains("/MediaBox [0 0 144 72]", pdf);
+        Assert.Contains("/Width 600 /Height 300 /ColorSpace /DeviceRGB", pdf);
+        Assert.Matches(@"startxref\n" + pdf.IndexOf("xref\n0 ", StringComparison.Ordinal) + @"\n%%EOF", pdf);
+        Assert.Throws<InvalidDataException>(() => PdfWriter.WriteJpegs(path, new List<byte[]> { Encoding.ASCII.GetBytes("%PDF-no jpeg") }));
     }
 
     [Fact]
