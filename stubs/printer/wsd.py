@@ -214,7 +214,8 @@ def scan_service(device, request):
             wanted = int(tag(text, "ImagesToTransfer") or 0)
             if wanted > 0:
                 pages = min(pages, wanted)
-            dpi = int(re.search(r":Resolution>\s*<[\w]+:Width>(\d+)<", text).group(1)) if re.search(r":Resolution>\s*<[\w]+:Width>(\d+)<", text) else 200
+            res = re.search(r":Resolution>\s*<\w+:Width>(\d+)<", text)
+            dpi = int(res.group(1)) if res else 200
             size = re.search(r":InputMediaSize>\s*<\w+:Width>(\d+)</\w+:Width>\s*<\w+:Height>(\d+)<", text)
             w, h = (int(size.group(1)), int(size.group(2))) if size else (8500, 11000)
             job_id = str(st["next_job"])
