@@ -14,6 +14,7 @@ command -v pwsh >/dev/null || dotnet tool install -g PowerShell --version 7.6.10
 for h in profiles.example heartbeat.example updates.example; do
     grep -q " $h\$" /etc/hosts || echo "127.0.0.1 $h" >> /etc/hosts
 done
+ln -sf $here/windows/cmd.exe /usr/local/bin/cmd.exe   # cmd.exe stand-in: Mono's system folder is empty, so PATH finds it
 # One certificate for the three centers, signed by a CA made on this machine and trusted here.
 tls=/var/lib/lannedor-stubs
 if [ ! -f $tls/server.crt ]; then
