@@ -375,7 +375,7 @@ public sealed class NasClient
         // The folder is "a" or "c" depending on whether a local root is used, followed by the
         // first 24 hex characters of the manifest hash and DriverFiles.Revision. A new revision
         // therefore gives a new folder.
-        string path = Path.Combine(cacheRoot, (localRoot == null ? "c" : "a") + "\\" + hash.Substring(0, 24) + "-" + DriverFiles.Revision);
+        string path = Path.Combine(cacheRoot, localRoot == null ? "c" : "a", hash.Substring(0, 24) + "-" + DriverFiles.Revision);
         Directory.CreateDirectory(cache);
         Directory.CreateDirectory(path);
         HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
