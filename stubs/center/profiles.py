@@ -16,13 +16,16 @@ Data layout (add a profile by adding a folder; nothing else to register):
                                       name defaults to <id>, version to 1, bundles to none
   <data>/profiles/<id>/설정.json       the profile's settings (required by the client)
   <data>/profiles/<id>/Drivers/..., Tools/..., anything else: the profile's files
+  <data>/profiles/<id>/_envelope.json  optional: a signed envelope kept as saved (as a real center
+                                      keeps what an admin upload saved); /get then serves it as is
 The manifest {type: "TeldaTia.Profile.v1", id, name, version, signedAt, files: [{path, hash,
-size}]} is computed from the folder on every request: every non-empty file except _profile.json
-(paths relative, forward slashes, SHA-256 lower-case hex), plus one entry "<folder>.bundle.zip" for
-each folder named in "bundles": a zip of that folder's files named by their path under it, built
-with fixed times so its hash stays the same while the files do. signedAt is the newest file time,
-so the manifest bytes change only when the profile does. Profiles whose name starts with
-"자동설치_" are listed like any other (the installer's search leaves them out itself).
+size}]} is computed from the folder on every request: every non-empty file but the two "_" files
+above (paths relative, forward slashes, SHA-256 lower-case hex), plus one entry
+"<folder>.bundle.zip" for each folder named in "bundles": a zip of that folder's files named by
+their path under it, built with fixed times so its hash stays the same while the files do.
+signedAt is the newest file time, so the manifest bytes change only when the profile does.
+Profiles whose name starts with "자동설치_" are listed like any other (the installer's search
+leaves them out itself). The center reads the folder on every request: no restart is needed.
 """
 import base64, difflib, hashlib, io, json, os, re, zipfile
 
@@ -31,6 +34,7 @@ from cryptography.hazmat.primitives.asymmetric import padding
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 META = "_profile.json"
+ENVELOPE = "_envelope.json"
 KEY = None
 ROOT = None
 
@@ -63,7 +67,7 @@ def files_of(folder):
         for name in names:
             full = os.path.join(base, name)
             rel = os.path.relpath(full, folder).replace(os.sep, "/")
-            if rel != META and os.path.getsize(full) > 0:
+            if rel not in (META, ENVELOPE) and os.path.getsize(full) > 0:
                 out.append((rel, full))
     return sorted(out)
 
@@ -124,9 +128,14 @@ def similar(req):
 
 
 def get(req):
-    built = build(req.query.get("id", ""))
+    pid = req.query.get("id", "")
+    built = build(pid)
     if built is None:
         return 404, {"error": "프로필이 없습니다."}
+    stored = os.path.join(ROOT, pid, ENVELOPE)
+    if os.path.isfile(stored):
+        with open(stored, encoding="utf-8-sig") as f:
+            return 200, json.load(f)
     payload = json.dumps(built[0], ensure_ascii=False).encode("utf-8")
     signature = KEY.sign(payload, padding.PKCS1v15(), hashes.SHA256())
     return 200, {"Signer": "NAS.Profile.v1", "Payload": base64.b64encode(payload).decode(),
