@@ -7,7 +7,9 @@ Routes (NasClient.Search / Similar / PeekTargets / Download call them):
   GET /api/profiles/get?id=     signed envelope {Signer: "NAS.Profile.v1", Payload: base64 of the
                                 manifest JSON bytes, Signature: base64 RSA-SHA256 PKCS#1 v1.5 over
                                 those bytes with profile-key.pem, Authorization: null}
-  GET /api/profiles/blob?id=&hash=  the bytes of the profile's file (or bundle) with that SHA-256
+  GET /api/profiles/blob?id=&hash=  the bytes stored under that SHA-256 for the profile: the blob
+                                store's file <data>/blobs/<hash> when there is one (where a center
+                                keeps blobs uploaded by hash), else the profile's file (or bundle)
 Errors answer {"error": "..."} with a status, as NasClient.Call reads them.
 
 Data layout (add a profile by adding a folder; nothing else to register):
@@ -35,8 +37,7 @@ from cryptography.hazmat.primitives.asymmetric import padding
 HERE = os.path.dirname(os.path.abspath(__file__))
 META = "_profile.json"
 ENVELOPE = "_envelope.json"
-KEY = None
-ROOT = None
+KEY = ROOT = BLOBS = None
 
 
 def normalize(text):
@@ -146,9 +147,12 @@ def blob(req):
     built = build(req.query.get("id", ""))
     if built is None:
         return 404, {"error": "프로필이 없습니다."}
-    found = built[1].get(req.query.get("hash", ""))
+    h = req.query.get("hash", "")
+    found = built[1].get(h)
     if found is None:
         return 404, {"error": "파일이 없습니다."}
+    if os.path.isfile(os.path.join(BLOBS, h)):
+        found = os.path.join(BLOBS, h)
     if isinstance(found, str):
         with open(found, "rb") as f:
             found = f.read()
@@ -156,8 +160,8 @@ def blob(req):
 
 
 def register(route, data):
-    global KEY, ROOT
-    ROOT = os.path.join(data, "profiles")
+    global KEY, ROOT, BLOBS
+    ROOT, BLOBS = os.path.join(data, "profiles"), os.path.join(data, "blobs")
     with open(os.path.join(HERE, "profile-key.pem"), "rb") as f:
         KEY = serialization.load_pem_private_key(f.read(), password=None)
     route("GET", "/api/profiles/search", search)
