@@ -36,23 +36,37 @@ public class UpdateTests
     }
 
     /// <summary>
-    /// Offers a build (and optionally a published record) on the update center, starts the program
-    /// from exe with args and waits until it exits or its window is up (the window writes its
-    /// feedback journal when it is built); then ends it and withdraws the offer.
+    /// Offers a build (and optionally a published record) on the update center, starts a copy of
+    /// this build with args and waits until it exits or its window is up (the window writes its
+    /// feedback journal when it is built); then ends it and withdraws the offer. "unshare" runs it
+    /// in namespaces of its own: -n (no network: the center is down) or -m with the run's folder
+    /// mounted over the install folder (the installed copy, seen by no other process).
     /// </summary>
-    static Run Start(byte[] offered, string record, string exe, string args, Action<string> prepare = null, bool offline = false)
+    static Run Start(byte[] offered, string record, string args, string unshare = null)
     {
-        Run run = new Run { Folder = Path.Combine(Path.GetTempPath(), "update-" + Guid.NewGuid().ToString("N")), Exe = exe };
+        Run run = new Run { Folder = Path.Combine(Path.GetTempPath(), "update-" + Guid.NewGuid().ToString("N")) };
+        run.Exe = Path.Combine(run.Folder, "LanneDor.exe");
         Directory.CreateDirectory(run.Folder);
-        if (run.Exe == null) { run.Exe = Path.Combine(run.Folder, "LanneDor.exe"); File.WriteAllBytes(run.Exe, Build); }
-        if (prepare != null) prepare(run.Folder);
+        string installed = Path.GetDirectoryName(Path.GetDirectoryName(ScanTray.InstalledExe));
+        if (unshare == "-m")
+        {
+            run.Exe = ScanTray.InstalledExe;
+            Directory.CreateDirectory(installed);
+            Directory.CreateDirectory(Path.Combine(run.Folder, "Manager"));
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0); free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+            File.WriteAllText(Path.Combine(run.Folder, "Manager", "scan-receiver.json"), "{\"SaveFolder\":\"" + run.Folder + "\",\"Port\":" + port + ",\"FtpEnabled\":false}");
+        }
+        File.WriteAllBytes(run.Exe.Replace(installed, run.Folder), Build);
         Directory.CreateDirectory(Offer);
         try
         {
             if (offered != null) File.WriteAllBytes(Path.Combine(Offer, "LanneDor.exe"), offered);
             if (record != null) File.WriteAllText(Path.Combine(Offer, "info.json"), record);
-            // Offline: a network namespace of its own, where no center answers.
-            ProcessStartInfo psi = new ProcessStartInfo(offline ? "unshare" : "mono", (offline ? "-n mono " : "") + "\"" + run.Exe + "\" " + args) { UseShellExecute = false };
+            string mono = "mono \"" + run.Exe + "\" " + args;
+            ProcessStartInfo psi = unshare == null ? new ProcessStartInfo("mono", "\"" + run.Exe + "\" " + args)
+                : new ProcessStartInfo("unshare", unshare + " sh -c '" + (unshare == "-m" ? "mount --bind " + run.Folder + " " + installed + " && " : "") + "exec " + mono + "'");
+            psi.UseShellExecute = false;
             foreach (string v in new[] { "XDG_DATA_HOME", "TMPDIR", "WINDOWS_RECORDS" }) psi.EnvironmentVariables[v] = run.Folder;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             string journal = Path.Combine(run.Folder, "TeldaTia", "Feedback");
@@ -89,7 +103,7 @@ public class UpdateTests
     public void InstallerStartSwapsInANewerBuildAndExits()
     {
         byte[] newer = Variant("2.12.0.0", "2.13.0.0");
-        Run run = Start(newer, null, null, "--only 127.0.0.2");
+        Run run = Start(newer, null, "--only 127.0.0.2");
         AssertSwapStarted(run, " \"--only\" \"127.0.0.2\" --no-update");
         Assert.Equal(newer, File.ReadAllBytes(run.Exe + ".new"));
     }
@@ -97,27 +111,8 @@ public class UpdateTests
     [Fact]
     public void TheInstalledTraySwapsInANewerBuildAndExits()
     {
-        string exe = ScanTray.InstalledExe, folder = Path.GetDirectoryName(exe), kept = folder + ".kept-" + Guid.NewGuid().ToString("N");
-        bool had = Directory.Exists(folder);
-        if (had) Directory.Move(folder, kept);
-        try
-        {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0); free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
-            Run run = Start(Variant("2.12.0.0", "2.13.0.0"), null, exe, "--tray", dir =>
-            {
-                Directory.CreateDirectory(folder);
-                File.WriteAllBytes(exe, Build);
-                File.WriteAllText(Path.Combine(folder, "scan-receiver.json"),
-                    "{\"SaveFolder\":\"" + Path.Combine(dir, "scans") + "\",\"Port\":" + port + ",\"FtpEnabled\":false}");
-            });
-            AssertSwapStarted(run, " \"--tray\" --no-update");
-        }
-        finally
-        {
-            Directory.Delete(folder, true);
-            if (had) Directory.Move(kept, folder);
-        }
+        Run run = Start(Variant("2.12.0.0", "2.13.0.0"), null, "--tray", "-m");
+        AssertSwapStarted(run, " \"--tray\" --no-update");
     }
 
     [Fact]
@@ -136,7 +131,7 @@ public class UpdateTests
         };
         foreach (var c in cases)
         {
-            Run run = Start(c.offered, c.record, null, "--only 127.0.0.2", null, c.offline);
+            Run run = Start(c.offered, c.record, "--only 127.0.0.2", c.offline ? "-n" : null);
             Assert.False(run.Exited, c.what);
             Assert.False(File.Exists(run.Exe + ".new"), c.what);
             Assert.Null(run.Log);
@@ -147,7 +142,6 @@ public class UpdateTests
     [Fact]
     public void TrayCheckLeavesACopyOutsideTheInstallFolderAlone()
     {
-        Run run = new Run();
         Directory.CreateDirectory(Offer);
         File.WriteAllBytes(Path.Combine(Offer, "LanneDor.exe"), Variant("2.12.0.0", "2.13.0.0"));
         try { Assert.False(AutoUpdate.Tray()); }
