@@ -19,8 +19,11 @@ using Xunit;
 /// against the profile center stand-in (stubs/center/profiles.py, sample profile 한빛약국).
 /// </summary>
 [Collection("center")]
-public class ProfileTests
+public class ProfileTests : IDisposable
 {
+    static readonly List<string> Made = new List<string>();
+    public void Dispose() { foreach (string d in Made) try { Directory.Delete(d, true); } catch (IOException) { } Made.Clear(); }
+
     const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
     static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
     internal static readonly string Data = Environment.GetEnvironmentVariable("CENTER_DATA") ?? Path.Combine(Root, "stubs", "center", "data");
@@ -34,7 +37,7 @@ public class ProfileTests
         catch (TargetInvocationException x) { ExceptionDispatchInfo.Capture(x.InnerException).Throw(); throw; }
     }
     static Task Await(Setup s, string name, params object[] args) { return (Task)Call(s, name, args); }
-    static string Temp() { string d = Path.Combine(Path.GetTempPath(), "profile-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
+    static string Temp() { string d = Path.Combine(Path.GetTempPath(), "profile-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); Made.Add(d); return d; }
 
     /// <summary>Runs LoadStartup(args) as Main does, with the --only value, then restores the statics.</summary>
     static void Startup(string[] args, string only, Action body)

@@ -16,8 +16,11 @@ using Xunit;
 /// since AutoUpdate swaps the running exe (Application.ExecutablePath).
 /// </summary>
 [Collection("center")]
-public class UpdateTests
+public class UpdateTests : IDisposable
 {
+    static readonly System.Collections.Generic.List<string> Made = new System.Collections.Generic.List<string>();
+    public void Dispose() { foreach (string d in Made) try { Directory.Delete(d, true); } catch (IOException) { } Made.Clear(); }
+
     static readonly string Offer = Path.Combine(ProfileTests.Data, "profile-setup");
     static readonly byte[] Build = File.ReadAllBytes(typeof(Setup).Assembly.Location);
 
@@ -47,6 +50,7 @@ public class UpdateTests
         Run run = new Run { Folder = Path.Combine(Path.GetTempPath(), "update-" + Guid.NewGuid().ToString("N")) };
         run.Exe = Path.Combine(run.Folder, "LanneDor.exe");
         Directory.CreateDirectory(run.Folder);
+        Made.Add(run.Folder);
         string installed = Path.GetDirectoryName(Path.GetDirectoryName(ScanTray.InstalledExe));
         if (unshare == "-m")
         {
@@ -63,9 +67,9 @@ public class UpdateTests
         {
             if (offered != null) File.WriteAllBytes(Path.Combine(Offer, "LanneDor.exe"), offered);
             if (record != null) File.WriteAllText(Path.Combine(Offer, "info.json"), record);
-            string mono = "mono \"" + run.Exe + "\" " + args;
-            ProcessStartInfo psi = unshare == null ? new ProcessStartInfo("mono", "\"" + run.Exe + "\" " + args)
-                : new ProcessStartInfo("unshare", unshare + " sh -c '" + (unshare == "-m" ? "mount --bind " + run.Folder + " " + installed + " && " : "") + "exec " + mono + "'");
+            string mono = "\"" + run.Exe + "\" " + args;
+            ProcessStartInfo psi = unshare == null ? new ProcessStartInfo("mono", mono)
+                : new ProcessStartInfo("unshare", unshare + " sh -c '" + (unshare == "-m" ? "mount --bind " + run.Folder + " " + installed + " && " : "") + "exec mono " + mono + "'");
             psi.UseShellExecute = false;
             foreach (string v in new[] { "XDG_DATA_HOME", "TMPDIR", "WINDOWS_RECORDS" }) psi.EnvironmentVariables[v] = run.Folder;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
