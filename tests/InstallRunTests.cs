@@ -20,8 +20,12 @@ public class InstallRunTests : IDisposable
     readonly byte[] receiverBefore = File.Exists(Receiver) ? File.ReadAllBytes(Receiver) : null;
     readonly string baseBefore = PackageSettings.BaseFolder;
 
+    static readonly List<string> Made = new List<string>();
+    internal static void Clean() { foreach (string d in Made) try { Directory.Delete(d, true); } catch (IOException) { } Made.Clear(); }
+
     public void Dispose()
     {
+        Clean();
         if (receiverBefore != null) File.WriteAllBytes(Receiver, receiverBefore); else File.Delete(Receiver);
         PackageSettings.BaseFolder = baseBefore; PackageSettings.Current = null;
         typeof(Setup).GetField("goRequested", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
@@ -34,6 +38,7 @@ public class InstallRunTests : IDisposable
     internal static string Profile(string targets, string defaults = "", bool tools = false, string id = "hanbit")
     {
         string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "profile-" + Guid.NewGuid().ToString("N"))).FullName;
+        Made.Add(dir);
         Directory.CreateDirectory(Path.Combine(dir, "Drivers", "HP"));
         File.WriteAllText(Path.Combine(dir, "Drivers", "HP", "hpcm480u.inf"), "[HP.NTamd64]\r\n\"HP Color LaserJet MFP M480f PCL-6 (V4)\"=HPM480,USBPRINT\\HPColor_LaserJet_MF1A2B\r\n");
         if (tools)

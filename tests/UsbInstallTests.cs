@@ -16,14 +16,11 @@ public class UsbInstallTests : IDisposable
 {
     readonly string baseBefore = PackageSettings.BaseFolder;
 
-    public void Dispose() { PackageSettings.BaseFolder = baseBefore; PackageSettings.Current = null; PackageSettings.SharedFolder = null; }
+    public void Dispose() { Clean(); PackageSettings.BaseFolder = baseBefore; PackageSettings.Current = null; PackageSettings.SharedFolder = null; }
 
     static string CenterPassword()
     {
-        string data = Environment.GetEnvironmentVariable("CENTER_DATA");
-        for (string d = AppDomain.CurrentDomain.BaseDirectory; data == null && d != null; d = Path.GetDirectoryName(d.TrimEnd('/')))
-            if (Directory.Exists(Path.Combine(d, "stubs", "center", "data"))) data = Path.Combine(d, "stubs", "center", "data");
-        var kept = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(data, "install.json")));
+        var kept = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(ProfileTests.Data, "install.json")));
         return (string)kept["usbInstallPassword"];
     }
 
