@@ -441,7 +441,7 @@ internal partial class Setup : Form
         catch { }
     }
 
-    static bool LocalTintecInstalled()
+    internal static bool LocalTintecInstalled()
     {
         // ProgramW6432 names the 64-bit Program Files folder even from a 32-bit process. Unset
         // roots are skipped, and the first root holding the service executable at the fixed

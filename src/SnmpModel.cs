@@ -3,7 +3,9 @@
  * bytes for a GetNextRequest, and Read, Children, Integer and OidText decode the reply. ReadModel
  * walks the hrDeviceDescr column one row per request and returns the first usable text. It returns
  * null after a timeout, a malformed reply or any mismatch, because the decoders signal errors with
- * exceptions that ReadModel catches.
+ * exceptions that ReadModel catches. Get sends one GetRequest or GetNextRequest for a list of OIDs
+ * on the same helpers and returns each varbind's OID and value (null on any failure), for the
+ * page counters the heartbeat reads.
  */
 using System;
 using System.Collections.Generic;
@@ -169,6 +171,70 @@ public static class SnmpModel
                     var name = Encoding.UTF8.GetString(bind[1].Data).Trim(' ', '\0', '\r', '\n', '\t');
                     if (name.Length > 0 && name.Length <= 200 && !name.Any(char.IsControl)) return name;
                 }
+            }
+        }
+        catch (SocketException) { }
+        catch (IOException) { }
+        catch (ArgumentException) { }
+        catch (OverflowException) { }
+        return null;
+    }
+
+    /// <summary>
+    /// INTEGER, Counter32, Gauge32 and TimeTicks read as long (a Counter32 above int.MaxValue
+    /// takes five bytes with a leading zero); OCTET STRING stays raw bytes, so a MAC survives; any
+    /// other type, such as NULL or noSuchObject, gives null.
+    /// </summary>
+    static object Value(Node node)
+    {
+        if (node.Tag == 0x04) return node.Data;
+        if ((node.Tag == 0x02 || node.Tag == 0x41 || node.Tag == 0x42 || node.Tag == 0x43) && node.Data.Length > 0 && node.Data.Length <= 8)
+        {
+            long value = node.Tag == 0x02 && node.Data[0] >= 0x80 ? -1 : 0;
+            foreach (var b in node.Data) value = (value << 8) | b;
+            return value;
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// One request for all oids: a GetRequest (0xA0), or with next a GetNextRequest (0xA1). The
+    /// reply must echo the request id, carry error-status 0 and one varbind per oid, or the
+    /// result is null, as it is after 700 ms without a reply.
+    /// </summary>
+    public static List<KeyValuePair<string, object>> Get(string address, bool next, params string[] oids)
+    {
+        try
+        {
+            using (var client = new UdpClient(AddressFamily.InterNetwork))
+            {
+                client.Client.ReceiveTimeout = 700;
+                client.Connect(IPAddress.Parse(address), 161);
+                var id = (Environment.TickCount & 0x7FFFFF) + 1;
+                var requestId = new byte[] { (byte)(id >> 24), (byte)(id >> 16), (byte)(id >> 8), (byte)id };
+                var binds = Join(oids.Select(o => Tlv(0x30, Join(Oid(o), Tlv(0x05, new byte[0])))).ToArray());
+                var request = Tlv(0x30, Join(
+                    Tlv(0x02, new byte[] { 0 }), Tlv(0x04, Encoding.ASCII.GetBytes("public")),
+                    Tlv(next ? (byte)0xA1 : (byte)0xA0, Join(Tlv(0x02, requestId), Tlv(0x02, new byte[] { 0 }), Tlv(0x02, new byte[] { 0 }),
+                        Tlv(0x30, binds)))));
+                client.Send(request, request.Length);
+                IPEndPoint remote = null;
+                var response = client.Receive(ref remote);
+                var pos = 0;
+                var root = Read(response, ref pos);
+                if (root.Tag != 0x30) return null;
+                var top = Children(root.Data);
+                if (top.Count != 3 || top[2].Tag != 0xA2) return null;
+                var pdu = Children(top[2].Data);
+                if (pdu.Count != 4 || Integer(pdu[0]) != id || Integer(pdu[1]) != 0) return null;
+                var result = new List<KeyValuePair<string, object>>();
+                foreach (var item in Children(pdu[3].Data))
+                {
+                    var bind = Children(item.Data);
+                    if (bind.Count != 2 || bind[0].Tag != 0x06) return null;
+                    result.Add(new KeyValuePair<string, object>(OidText(bind[0].Data), Value(bind[1])));
+                }
+                return result.Count == oids.Length ? result : null;
             }
         }
         catch (SocketException) { }
