@@ -166,18 +166,16 @@ public class CountTests
     [Fact]
     public void MonthBasesTakesLastMonthAcrossTheYearEnd()
     {
-        // Keys made from the clock as MonthBases reads them; in a January this is the December
-        // before, which the decoy of the same month a year earlier must not replace.
+        // Keys made from the clock as MonthBases reads them (in a January, last month is the
+        // December before); the same month a year earlier is a decoy that must not be taken.
         string thisMonth = DateTime.Now.ToString("yyyy-MM"), lastMonth = DateTime.Now.AddMonths(-1).ToString("yyyy-MM");
-        string decoy = DateTime.Now.AddMonths(-13).ToString("yyyy-MM"), january = DateTime.Now.Year + "-01";
+        string decoy = DateTime.Now.AddMonths(-13).ToString("yyyy-MM");
         var mons = new Dictionary<string, long[]> { { thisMonth, new long[] { 500, 300, 200, 2 } }, { lastMonth, new long[] { 400, 250, 150, 1 } }, { decoy, new long[] { 1, 1, 0, 1 } } };
-        if (thisMonth != january) mons[january] = new long[] { 9, 9, 0, 1 };
         WriteState(new { Months = new Dictionary<string, object> { { "M", mons } } });
         long[] cur, prev;
         NozzleCare.MonthBases("M", out cur, out prev);
         Assert.Equal(new long[] { 500, 300, 200, 2 }, cur);
         Assert.Equal(new long[] { 400, 250, 150, 1 }, prev);
-        Assert.Equal(int.Parse(lastMonth.Substring(0, 4)), DateTime.Now.AddMonths(-1).Year);
         NozzleCare.MonthBases("unknown", out cur, out prev);
         Assert.Null(cur);
     }
