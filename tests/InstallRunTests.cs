@@ -196,8 +196,8 @@ public class InstallRunTests : IDisposable
     {
         using (var wc = new System.Net.WebClient())
         {
-            wc.Headers["X-SDS-Beat"] = "test"; wc.Headers["Content-Type"] = "application/json";
-            wc.UploadString("https://heartbeat.example:5443/api/heartbeat", "{\"pc\":\"" + pc + "\",\"name\":\"SCAN-099\",\"printers\":[],\"tintec\":{\"installed\":" + (monitoring ? "true" : "false") + ",\"running\":" + (monitoring ? "true" : "false") + "}}");
+            wc.Headers["X-SDS-Beat"] = "YOUR_BEAT_KEY"; wc.Headers["Content-Type"] = "application/json";
+            wc.UploadString("https://heartbeat.example:5443/api/heartbeat/beat", "{\"pc\":\"" + pc + "\",\"name\":\"SCAN-099\",\"printers\":[],\"tintec\":{\"installed\":" + (monitoring ? "true" : "false") + ",\"running\":" + (monitoring ? "true" : "false") + "}}");
         }
     }
 
