@@ -28,6 +28,7 @@ public class InstallRunTests : IDisposable
         Clean();
         if (receiverBefore != null) File.WriteAllBytes(Receiver, receiverBefore); else File.Delete(Receiver);
         PackageSettings.BaseFolder = baseBefore; PackageSettings.Current = null;
+        SynchronizationContext.SetSynchronizationContext(null);
         typeof(Setup).GetField("goRequested", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
     }
 
@@ -87,6 +88,21 @@ public class InstallRunTests : IDisposable
         public void Dispose() { stop = true; thread.Join(); }
     }
 
+    /// <summary>
+    /// Awaits in the forms resume through the form's own BeginInvoke on the test's thread: Mono's
+    /// WindowsFormsSynchronizationContext posts to the first thread that ever made a control in
+    /// the test run, which may no longer pump messages.
+    /// </summary>
+    internal sealed class FormContext : SynchronizationContext
+    {
+        readonly Control form;
+        FormContext(Control form) { this.form = form; }
+        public override void Post(SendOrPostCallback d, object state) { if (!form.IsDisposed) form.BeginInvoke(d, state); }
+        public override void Send(SendOrPostCallback d, object state) { form.Invoke(d, state); }
+        public override SynchronizationContext CreateCopy() { return this; }
+        public static T On<T>(T form) where T : Control { SetSynchronizationContext(new FormContext(form)); return form; }
+    }
+
     internal static void Until(Func<bool> done, int seconds = 120)
     {
         Stopwatch watch = Stopwatch.StartNew();
@@ -106,7 +122,7 @@ public class InstallRunTests : IDisposable
     {
         typeof(Setup).GetMethod("LoadStartup", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { "--profile-folder", dir } });
         typeof(Setup).GetField("goRequested", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
-        Setup form = new Setup();
+        Setup form = FormContext.On(new Setup());
         if (before != null) before(form);
         form.Show();
         Label status = (Label)Field(form, "status");

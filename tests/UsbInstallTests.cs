@@ -16,7 +16,7 @@ public class UsbInstallTests : IDisposable
 {
     readonly string baseBefore = PackageSettings.BaseFolder;
 
-    public void Dispose() { Clean(); PackageSettings.BaseFolder = baseBefore; PackageSettings.Current = null; PackageSettings.SharedFolder = null; }
+    public void Dispose() { Clean(); System.Threading.SynchronizationContext.SetSynchronizationContext(null); PackageSettings.BaseFolder = baseBefore; PackageSettings.Current = null; PackageSettings.SharedFolder = null; }
 
     static string CenterPassword()
     {
@@ -27,7 +27,7 @@ public class UsbInstallTests : IDisposable
     [Fact]
     public void OnlyTheCentersPasswordOpensTheUsbInstall()
     {
-        using (var form = new UsbPasswordForm())
+        using (var form = FormContext.On(new UsbPasswordForm()))
         {
             form.Show();
             var input = (TextBox)Field(form, "input"); var ok = (Button)Field(form, "ok"); var state = (Label)Field(form, "state");
@@ -46,7 +46,7 @@ public class UsbInstallTests : IDisposable
     static UsbInstallForm Open(string profile)
     {
         typeof(Setup).GetMethod("LoadStartup", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { "--profile-folder", profile } });
-        var form = new UsbInstallForm(PackageSettings.Current);
+        var form = FormContext.On(new UsbInstallForm(PackageSettings.Current));
         form.Show();
         Until(() => !(bool)Field(form, "busy") && ((Label)Field(form, "status")).Text.Length > 0);
         return form;
