@@ -63,7 +63,8 @@ public class TrayScanTests
         {
             string saved = null;
             r.Saved = p => saved = p;
-            WaitFor(() => Subscribed("127.0.0.5", name));
+            // The device may post as soon as it has the subscription: wait until the receiver holds it too.
+            WaitFor(() => Subscribed("127.0.0.5", name) && r.StatusText().Contains("127.0.0.5 : 등록됨"));
             Assert.Contains("\"status\": 202", Control("scan", "127.0.0.5", "&source=ADF&pages=3&to=" + name));
             WaitFor(() => saved != null, 60);
             Assert.Matches(@"^스캔_\d{8}_\d{6}(_\d+)?\.pdf$", Path.GetFileName(saved));
