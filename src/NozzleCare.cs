@@ -284,8 +284,8 @@ static class NozzleCare
             // whatever the answer.
             if (!manual)
             {
-                st.AskedMonth = month;
-                Save(st);
+                // Reloaded under the lock, so readings Record saved since the load above stay.
+                lock (gate) { st = Load(); st.AskedMonth = month; Save(st); }
             }
             DialogResult dr = MessageBox.Show(
                 (manual ? "" : "이번 달 사용량이 적은 프린터가 있습니다.\r\n") +

@@ -113,7 +113,8 @@ internal sealed class Receiver
     /// <summary>
     /// Builds the config from scan-receiver.json, or from defaults when the file is missing or
     /// unreadable, then normalises it. It writes the file back only when a value was migrated or
-    /// generated and the file already exists, or when a new FTP password was created.
+    /// generated and the file already exists, or when a new FTP password was created, and never
+    /// over a file it could not read.
     /// </summary>
     public static ReceiverConfig LoadConfig(string[] args)
     {
@@ -121,9 +122,10 @@ internal sealed class Receiver
         ReceiverConfig c = null;
         var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scan-receiver.json");
         // A malformed file is only logged. The method carries on with a fresh default config and
-        // does not overwrite the bad file unless a later step sets needSave.
+        // never overwrites the bad file, so a manual fix keeps its printers and settings.
+        bool unreadable = false;
         try { if (File.Exists(path)) c = ser.Deserialize<ReceiverConfig>(File.ReadAllText(path, Encoding.UTF8)); }
-        catch (Exception e) { Log("설정 읽기 실패: " + e.Message); }
+        catch (Exception e) { Log("설정 읽기 실패: " + e.Message); unreadable = true; }
         if (c == null) c = new ReceiverConfig();
         if (c.Printers == null) c.Printers = new List<string>();
         if (c.CanonFtp == null) c.CanonFtp = new List<string>();
@@ -180,7 +182,7 @@ internal sealed class Receiver
             needSave = true;
         }
         // A failed write is silently ignored, and the in-memory config is still returned.
-        if (needSave) { try { File.WriteAllText(path, ser.Serialize(c), Encoding.UTF8); } catch { } }
+        if (needSave && !unreadable) { try { File.WriteAllText(path, ser.Serialize(c), Encoding.UTF8); } catch { } }
         return c;
     }
 
@@ -428,6 +430,10 @@ internal sealed class Receiver
     // 설정 파일을 다시 읽어 프린터 목록・이름・캐논 주소록을 반영한다 — 수동으로 고친 뒤 '다시 실행'을 누를 때 씀
     public void ReloadConfig()
     {
+        // A file that does not parse throws here, so the running config and subscriptions stay
+        // as they are and the caller logs the failure.
+        string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scan-receiver.json");
+        if (File.Exists(path)) new JavaScriptSerializer().Deserialize<ReceiverConfig>(File.ReadAllText(path, Encoding.UTF8));
         // LoadConfig may rewrite the JSON while normalising it. The removed list is taken from the
         // old printer list before Config.Printers is replaced.
         var fresh = LoadConfig(new string[0]);
@@ -718,7 +724,7 @@ internal sealed class Receiver
             // fingerprint. Printers already registered do not trigger the hourly recheck.
             if (now0.Minute == 30 && Config.Printers.Any(ip => notCanon.Contains(ip) && !Config.CanonFtp.Any(k => k.StartsWith(ip + "|"))))
             {
-                notCanon.Clear();
+                lock (canonGate) notCanon.Clear();
                 ThreadPool.QueueUserWorkItem(_ => EnsureCanonFtp(false, true));
             }
         }

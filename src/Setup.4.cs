@@ -150,7 +150,7 @@ internal partial class Setup : Form {
         // 기존에 수동 입력된 값이 아직 추천값(SCAN-xxx) 형식이 아니면 덮어쓰지 않는다
         // (식별이름 변경은 프린터의 '컴퓨터' 목록 등록 이름이 바뀌는 설정 작업).
         if (existing != null && !existing.Equals("SCAN-PC", StringComparison.OrdinalIgnoreCase)
-            && !Regex.IsMatch(existing, @"^SCAN-\d{1,2}$")) {
+            && !Regex.IsMatch(existing, @"^SCAN-\d{1,3}$")) {
             SetScanName(existing);
             scanNameEdited = true;
         } else {

@@ -33,6 +33,8 @@ internal partial class Setup : Form
 		{
 			try
 			{
+				// Busy is set before the first await, so a second click returns at the check above.
+				Busy(true, "틴텍 단독 설치 준비 중...");
 				tintecCredentials = FindCredentialFile(tintecCredentials);
 				// The check runs off the UI thread, and a false result stops the install before
 				// anything is written.
@@ -70,6 +72,11 @@ internal partial class Setup : Form
 					if (installCode != 0 && installCode != 3010)
 					{
 						throw new InvalidOperationException("틴텍 설치 실패 (코드 " + installCode + ")");
+					}
+					// The MSI may have chosen the 32-bit Program Files folder, so both are rechecked.
+					if (!File.Exists(monitoringExe))
+					{
+						monitoringExe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Tinteccnc\\TnboxMps\\TnboxMpsMonitoringApp.exe");
 					}
 					if (!File.Exists(monitoringExe))
 					{

@@ -175,6 +175,7 @@ public static class SnmpModel
         }
         catch (SocketException) { }
         catch (IOException) { }
+        catch (InvalidDataException) { }
         catch (ArgumentException) { }
         catch (OverflowException) { }
         return null;
@@ -239,6 +240,7 @@ public static class SnmpModel
         }
         catch (SocketException) { }
         catch (IOException) { }
+        catch (InvalidDataException) { }
         catch (ArgumentException) { }
         catch (OverflowException) { }
         return null;

@@ -158,8 +158,8 @@ sealed class UsbInstallForm : Form
 
     string DriverDir(PackageSettings st, string id)
     {
-        // The result depends only on id, for example "Drivers/M1"; st is not read.
-        return "Drivers/" + id;
+        // The folder of the model's INF in st, for example "Drivers/HP", else "Drivers/" + id.
+        return InfDir(st, id);
     }
 
     /// <summary>

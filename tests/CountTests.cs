@@ -201,11 +201,12 @@ public class CountTests
     }
 
     [Fact]
-    public void SnmpReplyWithAnotherRequestIdIsRefused()
+    public void SnmpReplyWithAnotherRequestIdOrCutShortIsRefused()
     {
         // A small agent on a free loopback address: its answer carries the model "Stray 1" under
-        // hrDeviceDescr.1, with the request's id (bytes 17..20 of the request) or id 1 less.
-        bool echo = true;
+        // hrDeviceDescr.1, with the request's id (bytes 17..20 of the request) or id 1 less, or
+        // without its last byte.
+        bool echo = true, cut = false;
         using (var agent = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.61"), 161)))
         {
             new Thread(() =>
@@ -222,13 +223,16 @@ public class CountTests
                         byte[] reply = Tlv(0x30, Tlv(0x02, new byte[] { 0 }), Tlv(0x04, System.Text.Encoding.ASCII.GetBytes("public")),
                             Tlv(0xA2, Tlv(0x02, id), Tlv(0x02, new byte[] { 0 }), Tlv(0x02, new byte[] { 0 }),
                                 Tlv(0x30, Tlv(0x30, Tlv(0x06, oid), Tlv(0x04, System.Text.Encoding.ASCII.GetBytes("Stray 1"))))));
-                        agent.Send(reply, reply.Length, from);
+                        agent.Send(reply, reply.Length - (cut ? 1 : 0), from);
                     }
                 }
                 catch (Exception) { }
             }) { IsBackground = true }.Start();
             Assert.Equal("Stray 1", SnmpModel.ReadModel("127.0.0.61"));
             echo = false;
+            Assert.Null(SnmpModel.ReadModel("127.0.0.61"));
+            Assert.Null(SnmpModel.Get("127.0.0.61", true, "1.3.6.1.2.1.25.3.2.1.3"));
+            echo = true; cut = true;
             Assert.Null(SnmpModel.ReadModel("127.0.0.61"));
             Assert.Null(SnmpModel.Get("127.0.0.61", true, "1.3.6.1.2.1.25.3.2.1.3"));
         }

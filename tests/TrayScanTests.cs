@@ -143,6 +143,14 @@ public class TrayScanTests
                 WaitFor(() => notify2() != before && notify2() != "");   // 127.0.0.2 subscribed again,
                 string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scan-receiver.log"), now = notify2();
                 WaitFor(() => File.ReadAllText(log).Contains("알림주소=" + now));   // and the tray holds it
+                // A file broken by a manual edit is neither applied nor overwritten by the next Reload.
+                string broken = "{\"DisplayName\": \"" + name + "\" \"Printers\": []}";
+                int logged = File.ReadAllText(log).Length;
+                File.WriteAllText(ConfigPath, broken);
+                reload.Set();
+                WaitFor(() => File.ReadAllText(log).Substring(logged).Contains("설정 다시 읽기 실패"));
+                Assert.Equal(broken, File.ReadAllText(ConfigPath));
+                Assert.True(Subscribed("127.0.0.2", name));
                 exit.Set();
                 Assert.True(tray.Join(30000), "tray still running after the Exit event");
                 Assert.False(ScanTray.IsRunning(), "mutex still held");
@@ -316,6 +324,11 @@ public class TrayScanTests
             // A missing password is made once (8 digits) and kept on the next load.
             Assert.Matches(@"^[1-9]\d{7}$", c.FtpPassword);
             Assert.Equal(c.FtpPassword, Receiver.LoadConfig(new string[0]).FtpPassword);
+            // A file that does not parse gives the defaults and is left for a manual fix.
+            string broken = "{\"Printers\": [\"127.0.0.9\"] \"FtpPassword\": \"12345678\"}";
+            File.WriteAllText(ConfigPath, broken);
+            Assert.Empty(Receiver.LoadConfig(new string[0]).Printers);
+            Assert.Equal(broken, File.ReadAllText(ConfigPath));
         }
         finally { File.Delete(ConfigPath); }
     }

@@ -69,9 +69,11 @@ public class UsbInstallTests : IDisposable
     [Fact]
     public void AModelWithoutDriversHereIsDownloadedAndInstalled()
     {
-        // The profile's HP drivers sit in Drivers/HP, not Drivers/hpm480: the form fetches 자동설치_hpm480.
+        // The profile's INF names Drivers/HP, which is not here: the form fetches 자동설치_hpm480.
+        string profile = Profile(Target("127.0.0.2", "HP Color LaserJet MFP M480f"));
+        Directory.Delete(Path.Combine(profile, "Drivers", "HP"), true);
         using (var dialogs = new Dialogs())
-        using (var form = Open(Profile(Target("127.0.0.2", "HP Color LaserJet MFP M480f"))))
+        using (var form = Open(profile))
         {
             ((Button)Field(form, "install")).PerformClick();
             Until(() => !(bool)Field(form, "busy") && (Status(form).StartsWith("감지된 기계") || Status(form).StartsWith("실패")));
@@ -88,7 +90,7 @@ public class UsbInstallTests : IDisposable
     }
 
     [Fact]
-    public void AModelWithoutAnAutoProfileOrAScanTemplateStopsWithItsMessage()
+    public void TheInfFolderHereIsUsedAndAMissingAutoProfileOrScanTemplateStopsWithItsMessage()
     {
         string profile = Profile(Target("127.0.0.3", "Canon iR-ADV C3530"));
         using (var dialogs = new Dialogs())
@@ -100,13 +102,19 @@ public class UsbInstallTests : IDisposable
             Until(() => !(bool)Field(form, "busy") && Status(form).StartsWith("실패"));
             Assert.Equal("실패 · c3530 기계의 설치 자료(자동설치_c3530)가 아직 NAS에 없습니다. 담당자에게 문의해 주세요.", Status(form));
 
-            // Drivers of hpm480 present here, but no ScanTemplate in the profile while scanning is asked.
-            Directory.CreateDirectory(Path.Combine(profile, "Drivers", "hpm480"));
+            // The hpm480 INF's folder Drivers/HP is here, but no ScanTemplate in the profile while scanning is asked.
             model.SelectedItem = model.Items.Cast<object>().First(i => i.ToString().StartsWith("hpm480"));
             ((Button)Field(form, "install")).PerformClick();
             Until(() => !(bool)Field(form, "busy") && Status(form).StartsWith("실패"));
             Assert.Equal("실패 · 설정.json 에 스캔 설정(ScanTemplate)이 하나도 없어 USB 스캔 프로필을 만들 수 없습니다.", Status(form));
             Assert.Equal(2, dialogs.Seen.Count);
+            // Without scanning the script installs from Drivers/HP, and nothing is downloaded.
+            ((CheckBox)Field(form, "scan")).Checked = false;
+            ((Button)Field(form, "install")).PerformClick();
+            Until(() => !(bool)Field(form, "busy") && Status(form).StartsWith("감지된 기계"));
+            string log = ((TextBox)Field(form, "log")).Text;
+            Assert.Contains("완료 · HP Color LaserJet MFP M480f PCL-6 (V4) (USB", log);
+            Assert.DoesNotContain("드라이버 자료 받음", log);
             form.Close();
         }
     }
