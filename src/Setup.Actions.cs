@@ -139,8 +139,8 @@ internal partial class Setup : Form
     static bool RowFlag(ListViewItem row, int col)
     {
         if (row.SubItems.Count <= col) return false;
-        if (col == 4 && RowNoScan(row)) return false;
-        string v = row.SubItems[col].Text; return v == "●" || (col == 4 && v == "수신 등록");
+        if (col == ColScan && RowNoScan(row)) return false;
+        string v = row.SubItems[col].Text; return v == OptOn || (col == ColScan && v == "수신 등록");
     }
     /// <summary>
     /// Columns 6 to 9 map to SP, HQ, BK and CL in that fixed order. For example, dots in columns 7
@@ -149,10 +149,10 @@ internal partial class Setup : Form
     static string[] RowModes(ListViewItem row)
     {
         List<string> modes = new List<string>();
-        if (RowFlag(row, 6)) modes.Add("SP");
-        if (RowFlag(row, 7)) modes.Add("HQ");
-        if (RowFlag(row, 8)) modes.Add("BK");
-        if (RowFlag(row, 9)) modes.Add("CL");
+        if (RowFlag(row, ColSP)) modes.Add("SP");
+        if (RowFlag(row, ColHQ)) modes.Add("HQ");
+        if (RowFlag(row, ColBK)) modes.Add("BK");
+        if (RowFlag(row, ColCL)) modes.Add("CL");
         return modes.ToArray();
     }
     /// <summary>
@@ -160,8 +160,8 @@ internal partial class Setup : Form
     /// to turn scan on for a no-scan model is stored as off.
     /// </summary>
     static void SetFlag(ListViewItem row, int col, bool on) { while (row.SubItems.Count <= col) row.SubItems.Add("");
-        if (col == 4 && on && RowNoScan(row)) on = false;
-        row.SubItems[col].Text = on ? "●" : ""; }
+        if (col == ColScan && on && RowNoScan(row)) on = false;
+        row.SubItems[col].Text = on ? OptOn : OptOff; }
     IEnumerable<ListViewItem> AllRows()
     {
         return targets.Items.Cast<ListViewItem>();
@@ -170,7 +170,7 @@ internal partial class Setup : Form
     bool AnyRowScan(IEnumerable<ListViewItem> rows)
     {
         // Uses RowFlag, so rows with no-scan models never count.
-        return rows.Any(r => RowFlag(r, 4));
+        return rows.Any(r => RowFlag(r, ColScan));
     }
     void SetupOptionColumns()
     {
@@ -182,7 +182,7 @@ internal partial class Setup : Form
         {
             targets.Columns.Add(col, 40, HorizontalAlignment.Center);
         }
-        targets.Columns[4].TextAlign = HorizontalAlignment.Center; // 스캔 칸: 수신 등록 표시
+        targets.Columns[ColScan].TextAlign = HorizontalAlignment.Center; // 스캔 칸: 수신 등록 표시
         // There are twelve widths, so the list must hold twelve columns after the six added above,
         // or the indexer throws.
         int[] widths = new int[] { 36, 100, 124, 72, 38, 90, 32, 32, 32, 32, 36, 40 };
@@ -190,7 +190,7 @@ internal partial class Setup : Form
         // Sets on-screen order only; the sub-item indexes used everywhere else stay the same.
         // Columns appear as 0, 1, 2, then the mode columns, scan, default, test, then 3 and 5 at
         // the end.
-        int[] order = new int[] { 0, 1, 2, 6, 7, 8, 9, 4, ColDef, ColTest, 3, 5 };
+        int[] order = new int[] { 0, 1, 2, ColSP, ColHQ, ColBK, ColCL, ColScan, ColDef, ColTest, 3, 5 };
         for (int d = 0; d < order.Length; d++) targets.Columns[order[d]].DisplayIndex = d;
 
         targets.MouseClick += (s, e) => ToggleCell(e.Location);
@@ -204,10 +204,10 @@ internal partial class Setup : Form
             foreach (ListViewItem row in AllRows()) SetFlag(row, col, box.Checked);
             SyncOptionBoxes();
         };
-        allBox(sp, 6);
-        allBox(hq, 7);
-        allBox(bk, 8);
-        allBox(cl, 9);
+        allBox(sp, ColSP);
+        allBox(hq, ColHQ);
+        allBox(bk, ColBK);
+        allBox(cl, ColCL);
         allBox(testPage, ColTest);
         // 스캔·기본은 체크된 행 중 첫 한 대에만 ●
         Action<CheckBox, int> firstBox = (box, col) => box.CheckedChanged += (s, e) =>
@@ -225,7 +225,7 @@ internal partial class Setup : Form
             }
             SyncOptionBoxes();
         };
-        firstBox(scan, 4);
+        firstBox(scan, ColScan);
         firstBox(def, ColDef);
     }
     /// <summary>
@@ -238,7 +238,7 @@ internal partial class Setup : Form
         ListViewHitTestInfo hit = targets.HitTest(p);
         if (hit.Item == null || hit.SubItem == null) return;
         int idx = hit.Item.SubItems.IndexOf(hit.SubItem);
-        if (idx != 6 && idx != 7 && idx != 8 && idx != 9 && idx != 4 && idx != ColDef && idx != ColTest) return;
+        if (idx != ColSP && idx != ColHQ && idx != ColBK && idx != ColCL && idx != ColScan && idx != ColDef && idx != ColTest) return;
         ListViewItem row = hit.Item;
         bool on = !RowFlag(row, idx);
         // Turning the default on first clears it on every row, so at most one row is the default.
@@ -256,7 +256,7 @@ internal partial class Setup : Form
     void ToggleColumn(int col)
     {
         if (busy || !sp.Enabled) return;
-        if (col != 6 && col != 7 && col != 8 && col != 9 && col != 4 && col != ColDef && col != ColTest) return;
+        if (col != ColSP && col != ColHQ && col != ColBK && col != ColCL && col != ColScan && col != ColDef && col != ColTest) return;
         List<ListViewItem> rows = AllRows().Where(r => r.Checked).ToList();
         if (rows.Count == 0) rows = AllRows().ToList();
         if (rows.Count == 0) return;
@@ -285,12 +285,12 @@ internal partial class Setup : Form
                 int n = rows.Count(r => RowFlag(r, col));
                 box.CheckState = any ? (n > 0 ? CheckState.Checked : CheckState.Unchecked) : (n == rows.Count ? CheckState.Checked : n == 0 ? CheckState.Unchecked : CheckState.Indeterminate);
             };
-            refresh(sp, 6, false);
-            refresh(hq, 7, false);
-            refresh(bk, 8, false);
-            refresh(cl, 9, false);
+            refresh(sp, ColSP, false);
+            refresh(hq, ColHQ, false);
+            refresh(bk, ColBK, false);
+            refresh(cl, ColCL, false);
             refresh(testPage, ColTest, false);
-            refresh(scan, 4, true);
+            refresh(scan, ColScan, true);
             refresh(def, ColDef, true);
             scanNaps.Enabled = scanVendor.Enabled = scan.Checked && !busy;
             scanName.Enabled = scan.Checked && !busy;
@@ -305,24 +305,24 @@ internal partial class Setup : Form
         // true, and a missing TestPage falls back to the header box.
         if (saved != null && saved.PrintModes != null)
         {
-            SetFlag(row, 6, saved.PrintModes.Contains("SP"));
-            SetFlag(row, 7, saved.PrintModes.Contains("HQ"));
-            SetFlag(row, 8, saved.PrintModes.Contains("BK"));
-            SetFlag(row, 9, saved.PrintModes.Contains("CL"));
-            SetFlag(row, 4, saved.Scan == true);
+            SetFlag(row, ColSP, saved.PrintModes.Contains("SP"));
+            SetFlag(row, ColHQ, saved.PrintModes.Contains("HQ"));
+            SetFlag(row, ColBK, saved.PrintModes.Contains("BK"));
+            SetFlag(row, ColCL, saved.PrintModes.Contains("CL"));
+            SetFlag(row, ColScan, saved.Scan == true);
             SetFlag(row, ColDef, saved.Default == true);
             SetFlag(row, ColTest, saved.TestPage ?? testPage.Checked);
         }
         else
         {
-            SetFlag(row, 6, sp.Checked);
-            SetFlag(row, 7, hq.Checked);
-            SetFlag(row, 8, bk.Checked);
-            SetFlag(row, 9, cl.Checked);
+            SetFlag(row, ColSP, sp.Checked);
+            SetFlag(row, ColHQ, hq.Checked);
+            SetFlag(row, ColBK, bk.Checked);
+            SetFlag(row, ColCL, cl.Checked);
             SetFlag(row, ColTest, testPage.Checked);
             // For new rows, scan and default follow the header only when no other row already has
             // them.
-            SetFlag(row, 4, scan.Checked && !AllRows().Any(r => r != row && RowFlag(r, 4)));
+            SetFlag(row, ColScan, scan.Checked && !AllRows().Any(r => r != row && RowFlag(r, ColScan)));
             SetFlag(row, ColDef, def.Checked && !AllRows().Any(r => r != row && RowFlag(r, ColDef)));
         }
         // Whichever branch set the default, every other row loses it, keeping a single default
@@ -338,7 +338,7 @@ internal partial class Setup : Form
             IP = row.SubItems[1].Text,
             Model = row.SubItems[2].Text,
             PrintModes = RowModes(row),
-            Scan = RowFlag(row, 4),
+            Scan = RowFlag(row, ColScan),
             Default = RowFlag(row, ColDef),
             TestPage = RowFlag(row, ColTest)
         };

@@ -328,7 +328,7 @@ internal partial class Setup : Form {
         if (busy) { e.Cancel = true; MessageBox.Show(this, "작업이 끝난 후 닫아 주세요."); }
     }
     void Unzip() { Extract(work); }
-    static bool Saved(ListViewItem r) { return RowFlag(r, 4); }
+    static bool RowScan(ListViewItem r) { return RowFlag(r, ColScan); }
 
     void AddFoundTarget(string address, string model) {
         // Called from search work off the UI thread, so the row is added through OnUiThread.

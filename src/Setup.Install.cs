@@ -88,7 +88,7 @@ partial class Setup : Form
             if (rows.Count == 0) { MessageBox.Show(this, "설치할 프린터를 체크하세요.\r\n(목록 왼쪽 네모 칸 · [전체 선택]으로 한 번에 체크)", "설치할 프린터 없음"); return; }
             // A row needs at least one print mode or the scan flag in column 4, so scan-only
             // installs are allowed.
-            foreach (ListViewItem row in rows) if (RowModes(row).Length == 0 && !RowFlag(row, 4))
+            foreach (ListViewItem row in rows) if (RowModes(row).Length == 0 && !RowFlag(row, ColScan))
                 throw new Exception(row.SubItems[1].Text + " (" + row.SubItems[2].Text + ") : SP / HQ / BK / CL 또는 스캔 중 하나 이상 켜 주세요." + Environment.NewLine + "(인쇄를 모두 끄고 스캔만 켜면 스캔만 설치합니다)");
             // Printer numbers must stay at or below 99; for example, start 95 with 6 checked rows
             // gives 95+6-1=100 and throws.
@@ -128,7 +128,7 @@ partial class Setup : Form
                 request.Add("DataRoot", PackageSettings.BaseFolder);
                 request.Add("SharedRoot", PackageSettings.SharedFolder);
                 request.Add("CompanyId", company.Id);
-                request.Add("IP", ip); request.Add("Number", number); request.Add("SP", RowFlag(row, 6)); request.Add("HQ", RowFlag(row, 7)); request.Add("Scan", RowFlag(row, 4));
+                request.Add("IP", ip); request.Add("Number", number); request.Add("SP", RowFlag(row, ColSP)); request.Add("HQ", RowFlag(row, ColHQ)); request.Add("Scan", RowFlag(row, ColScan));
                 // Because the loop breaks on the first failure, success equals the row index, so
                 // only the last row gets Tintec true; with 3 rows that is index 2, where success
                 // is 2. The agent is therefore installed once, after all other printers succeed.
@@ -176,7 +176,7 @@ partial class Setup : Form
                         if (p.ExitCode != 0 || !Convert.ToBoolean(result["Success"])) throw new Exception(Convert.ToString(result["Message"]));
                         if (result.ContainsKey("ScanSkipped") && Convert.ToBoolean(result["ScanSkipped"]))
                         {
-                            row.SubItems[4].Text = "스캔 없음";
+                            row.SubItems[ColScan].Text = "스캔 없음";
                             log.AppendText(Environment.NewLine + ip + " · 스캔 기능이 없는 프린터라 스캔 설정을 건너뛰었습니다 (인쇄만 설치)" + Environment.NewLine);
                         }
                         // A pending native scan only shows a message; the row still counts as

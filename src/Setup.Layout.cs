@@ -135,7 +135,7 @@ partial class Setup : Form
         targets.ItemCheck += (s, e) => { if (dbl) e.NewValue = e.CurrentValue; };
         targets.FullRowSelect = true; targets.MultiSelect = false; targets.HideSelection = false;
         targets.Columns.Add("번호", 50); targets.Columns.Add("IP 주소", 135); targets.Columns.Add("모델", 165);
-        targets.Columns.Add("상태", 100); targets.Columns.Add("스캔", PickGrow); targets.Columns.Add("자동 드라이버", 120);
+        targets.Columns.Add("상태", 100); targets.Columns.Add("스캔", 70); targets.Columns.Add("자동 드라이버", 120);
         Controls.Add(targets);
         SetupOptionColumns();
         // 실행
@@ -155,7 +155,7 @@ partial class Setup : Form
         logs.Click += (s, e) => { if (work != null) Process.Start("explorer.exe", Quote(work)); };
         progress.SetBounds(30, 625, 658, 8); Controls.Add(progress);
         status.SetBounds(30, 644, 658, 26); status.Text = "준비됨"; Controls.Add(status);
-        log.SetBounds(30, 679, 658, PickGrow);
+        log.SetBounds(30, 679, 658, 70);
         log.Multiline = true; log.ReadOnly = true; log.ScrollBars = ScrollBars.Vertical;
         log.BackColor = Color.White;
         Controls.Add(log);

@@ -103,8 +103,8 @@ partial class Setup : Form {
             // Only plan rows are walked, so count-only rows are never marked. Rows found in
             // neither list keep their current column 4 text.
             foreach (ListViewItem row in plan) {
-                if (registered.Contains(row.SubItems[1].Text)) row.SubItems[4].Text = "수신 등록";
-                else if (skipped.Contains(row.SubItems[1].Text)) row.SubItems[4].Text = "스캔 없음";
+                if (registered.Contains(row.SubItems[1].Text)) row.SubItems[ColScan].Text = "수신 등록";
+                else if (skipped.Contains(row.SubItems[1].Text)) row.SubItems[ColScan].Text = "스캔 없음";
             }
         } catch (Exception ex) {
             // 실패해도 프로필 설치는 유효 — 경고만
