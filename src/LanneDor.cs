@@ -28,8 +28,6 @@ using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
-// --- inlined: Shortcuts.cs ---
-
 internal static class Shortcuts
 {
     public const string AdminName = "dortaren 프린터 관리자";
@@ -81,8 +79,6 @@ internal static class Shortcuts
     }
 }
 
-
-// --- inlined: AutoUpdate.cs ---
 
 /// <summary>
 /// 설치/트레이 모드 공용 자동 업데이트.
@@ -228,8 +224,6 @@ internal static class AutoUpdate
     }
 }
 
-// --- inlined: Config.cs ---
-
 /// <summary>수신기 설정.</summary>
 public sealed class ReceiverConfig
 {
@@ -250,8 +244,6 @@ public sealed class ReceiverConfig
     public string FtpPassword;
     public List<string> CanonFtp = new List<string>();      // 캐논 FTP 수신처
 }
-
-// --- inlined: ScanTray.cs ---
 
 /// <summary>dortaren 스캔 수신 — 트레이 모드(상시 수신).</summary>
 internal static class ScanTray
@@ -356,8 +348,6 @@ internal static class ScanTray
         }
     }
 }
-
-// --- inlined: TrayContext.cs ---
 
 /// <summary>
 /// 트레이(작업표시줄) 앱. 종료 요청은 동기화 컨텍스트로 UI 스레드에 보낸다.
@@ -569,8 +559,6 @@ internal sealed class TrayContext : ApplicationContext
         base.Dispose(disposing);
     }
 }
-
-// --- inlined: ScanDiscovery.cs ---
 
 /// <summary>프린터에 보낸 이벤트 구독.</summary>
 internal sealed class Subscription

@@ -52,7 +52,7 @@ static class NozzleCare
     /// <summary>
     /// Lives under the user's LocalApplicationData, so each Windows user keeps a separate history.
     /// </summary>
-    static string File_ => Path.Combine(
+    static string StatePath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TeldaTia", "nozzle-care.json");
     /// <summary>
     /// A Usage30 result of 0–100 counts as low. For example, 80 pages is offered in an automatic
@@ -119,8 +119,8 @@ static class NozzleCare
         {
             // A missing file, a read error or JSON that fails to parse all yield a fresh empty
             // State.
-            if (File.Exists(File_))
-                return new JavaScriptSerializer().Deserialize<State>(File.ReadAllText(File_, Encoding.UTF8)) ?? new State();
+            if (File.Exists(StatePath))
+                return new JavaScriptSerializer().Deserialize<State>(File.ReadAllText(StatePath, Encoding.UTF8)) ?? new State();
         }
         catch { }
         return new State();
@@ -132,8 +132,8 @@ static class NozzleCare
         {
             // The directory is created first because the first Save may run before the folder
             // exists; write errors are swallowed.
-            Directory.CreateDirectory(Path.GetDirectoryName(File_));
-            File.WriteAllText(File_, new JavaScriptSerializer().Serialize(st), Encoding.UTF8);
+            Directory.CreateDirectory(Path.GetDirectoryName(StatePath));
+            File.WriteAllText(StatePath, new JavaScriptSerializer().Serialize(st), Encoding.UTF8);
         }
         catch { }
     }
@@ -142,13 +142,12 @@ static class NozzleCare
     public static bool IsInkjetColor(string model)
     {
         if (string.IsNullOrEmpty(model)) return false;
-        string m = model;
         // The exclusion list is checked first, so a name matching both lists is treated as not
         // inkjet colour.
-        if (Regex.IsMatch(m, @"LaserJet|imageRUNNER|\biR\b|\biR-|Mono|흑백", RegexOptions.IgnoreCase)) return false;   // 레이저
+        if (Regex.IsMatch(model, @"LaserJet|imageRUNNER|\biR\b|\biR-|Mono|흑백", RegexOptions.IgnoreCase)) return false;   // 레이저
         // \b anchors make L\d{3,5} match only a whole word, such as "L3150", and not digits inside
         // a longer token.
-        return Regex.IsMatch(m, @"OfficeJet|DeskJet|ENVY|Smart Tank|EPSON|WF-|\bL\d{3,5}\b|EcoTank|\bGX\d|\bG\d{3,4}\b|PIXMA|MAXIFY|AM-C|EM-C", RegexOptions.IgnoreCase);
+        return Regex.IsMatch(model, @"OfficeJet|DeskJet|ENVY|Smart Tank|EPSON|WF-|\bL\d{3,5}\b|EcoTank|\bGX\d|\bG\d{3,4}\b|PIXMA|MAXIFY|AM-C|EM-C", RegexOptions.IgnoreCase);
     }
 
     public static void Record(List<Dictionary<string, object>> devs)

@@ -53,8 +53,8 @@ public sealed class PrinterSearch : Form {
         StartPosition = FormStartPosition.CenterParent;
         Font = new System.Drawing.Font("맑은 고딕", 10f);
         FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
-        var why = new Label { Text = "검색 범위: " + prefix + first + " ~ " + prefix + last, Left = 20, Top = 18, Width = 610, Height = 30 };
-        Controls.Add(why);
+        var range = new Label { Text = "검색 범위: " + prefix + first + " ~ " + prefix + last, Left = 20, Top = 18, Width = 610, Height = 30 };
+        Controls.Add(range);
         Controls.Add(new Label { Text = "모델명은 장치 응답 그대로 표시합니다. 설치 드라이버 지원 여부와 무관합니다.",
             Left = 20, Top = 51, Width = 610, Height = 28, Font = new System.Drawing.Font("맑은 고딕", 9f) });
         results.SetBounds(20, 85, 610, 245);

@@ -827,7 +827,7 @@ internal sealed class Receiver
 
         // The new entry is built completely before it is stored, so other threads never see a
         // half-filled subscription.
-        var s2 = new Subscription
+        var sub = new Subscription
         {
             PrinterIp = ip,
             ScannerUrl = scanner,
@@ -837,42 +837,42 @@ internal sealed class Receiver
             LocalIp = localIp,
         };
         // 작업 생성 때 보낼 스캔 옵션 — 기기 상세에서 미리 읽어 둔다
-        try { s2.Elements = GetElements(scanner); SaveDebug("elements_" + ip, s2.Elements); }
+        try { sub.Elements = GetElements(scanner); SaveDebug("elements_" + ip, sub.Elements); }
         catch (Exception e) { Log(ip + " 스캐너 정보 미리 읽기 실패(스캔 때 기본값 사용): " + e.Message); }
         // The SubscriptionManager block is cut from the reply, and its Address and Identifier are
         // read. If the block is missing, both are empty strings.
         var mgr = Regex.Match(resp, @"SubscriptionManager>(.*?)</[^>]*SubscriptionManager>", RegexOptions.Singleline).Groups[1].Value;
-        s2.ManagerUrl = Tag(mgr, "Address");
-        s2.ManagerId = Tag(mgr, "Identifier");
+        sub.ManagerUrl = Tag(mgr, "Address");
+        sub.ManagerId = Tag(mgr, "Identifier");
 
         // 응답의 Subscription Manager 주소가 다른 호스트(프린터 내부 주소 등)를 가리키면
         // 연결한 프린터 주소로 바꿔 쓴다
-        if (s2.ManagerUrl != null && s2.ManagerUrl.StartsWith("http")
-            && !SameHost(s2.ManagerUrl, ip))
-            s2.ManagerUrl = ForceHost(s2.ManagerUrl, ip);
+        if (sub.ManagerUrl != null && sub.ManagerUrl.StartsWith("http")
+            && !SameHost(sub.ManagerUrl, ip))
+            sub.ManagerUrl = ForceHost(sub.ManagerUrl, ip);
         // When the reply names no manager, renew and unsubscribe requests go to the scanner URL
         // itself.
-        if (string.IsNullOrEmpty(s2.ManagerUrl)) s2.ManagerUrl = scanner;
+        if (string.IsNullOrEmpty(sub.ManagerUrl)) sub.ManagerUrl = scanner;
         // 스캔 이벤트에 그대로 보내 줘야 하는 토큰(필수)
-        s2.Token = TagRaw(resp, "DestinationToken");
+        sub.Token = TagRaw(resp, "DestinationToken");
 
         // The expiry is parsed from a duration ("PT1H") or an absolute time. If it is missing or
         // unparsable, one hour is used. The destination token above is read with TagRaw, so its
         // whitespace is kept exactly as the device sent it.
-        s2.Expires = DateTime.Now + ParseDuration(Tag(resp, "Expires"), TimeSpan.FromHours(1));
+        sub.Expires = DateTime.Now + ParseDuration(Tag(resp, "Expires"), TimeSpan.FromHours(1));
         // 만료 시간 값이 이상해서 바로 끝나 알림이 안 오는 경우 → 5분 뒤로 보정
-        if (s2.Expires < DateTime.Now.AddMinutes(2))
+        if (sub.Expires < DateTime.Now.AddMinutes(2))
         {
             // For example, a device that answers with an expiry 30 seconds away is treated as 5
             // minutes, so the next tick (under 10 minutes left) renews it.
             Log(ip + " 만료 시간 응답 이상(" + Tag(resp, "Expires") + ") → 5분으로 보고 갱신");
-            s2.Expires = DateTime.Now.AddMinutes(5);
+            sub.Expires = DateTime.Now.AddMinutes(5);
         }
         SaveDebug("subscribe_" + ip, resp);
         // The entry is stored only after a successful Subscribe. A thrown error leaves the earlier
         // entry for SubscribeSafe to mark as failed.
-        lock (gate) subs[ip] = s2;
-        Log(ip + " 등록 완료 (" + model + ") 알림주소=" + notifyTo + " 만료=" + s2.Expires.ToString("HH:mm:ss") + (string.IsNullOrEmpty(s2.Token) ? " (토큰 없음)" : ""));
+        lock (gate) subs[ip] = sub;
+        Log(ip + " 등록 완료 (" + model + ") 알림주소=" + notifyTo + " 만료=" + sub.Expires.ToString("HH:mm:ss") + (string.IsNullOrEmpty(sub.Token) ? " (토큰 없음)" : ""));
     }
 
     void Renew(Subscription s)

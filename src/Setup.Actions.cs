@@ -2,12 +2,11 @@
  * Holds the main setup form's behaviour for installing printers and the monitoring service. The
  * printer target list keeps one row per device. Its option cells are kept in step with the header
  * checkboxes through SetFlag, RowFlag and SyncOptionBoxes, which share the optionSync guard.
- * Install and validation runs copy the rows into Install.TargetSelection values, lock the form
- * with Busy(true), do the work on a worker thread and unlock it afterwards. AskSiteTintec asks the
- * central heartbeat service which office PCs are online and running the service; Check,
- * CheckSiteTintec and InstallMonitoringStandalone turn that reply into log lines or a PC selection
- * screen. Network refresh and printer search fill the IP box and add rows through
- * AddDetectedTarget.
+ * Install and validation runs write the rows into per-row config files, lock the form with
+ * Busy(true), do the work in a script per row and unlock it afterwards. AskSiteTintec asks the
+ * central heartbeat service which office PCs are online and running the service; Check and
+ * CheckSiteTintec turn that reply into log lines. Network refresh and printer search fill the IP
+ * box and add rows through AddDetectedTarget.
  */
 using System;
 using System.Collections;

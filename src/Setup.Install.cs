@@ -137,12 +137,10 @@ partial class Setup : Form
                 // Mono has no Windows SIDs (WindowsIdentity.User throws there): the script then gets "".
                 string userSid; try { userSid = WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { userSid = ""; }
                 request.Add("UserSid", userSid);
-                // request2 refers to the same dictionary as request, so ProfileMonitoring is added
-                // to every row's config, not just the last.
-                var request2 = request;
-                if (installTintec) request2["ProfileMonitoring"] = true;
+                // ProfileMonitoring is added to every row's config, not just the last.
+                if (installTintec) request["ProfileMonitoring"] = true;
                 string configPath = Path.Combine(work, "config-" + number + ".json");
-                File.WriteAllText(configPath, json.Serialize(request2), new UTF8Encoding(true));
+                File.WriteAllText(configPath, json.Serialize(request), new UTF8Encoding(true));
                 string resultPath = Path.Combine(work, "result.json");
                 // result.json is shared by all rows, so it is removed first; otherwise the
                 // previous row's result could be read as this row's, and the check below depends
@@ -210,7 +208,7 @@ partial class Setup : Form
             AnyRowScan(rows);
             if (!validation && !batchFailed)
             {
-                await enableScanReceivers(scanReceiverDone, rows);
+                await EnableScanReceivers(scanReceiverDone, rows);
             }
             // The export runs after any batch without failures, trial runs included, and uses the
             // current checkbox values, the first row's IP and the trimmed location.

@@ -160,11 +160,11 @@ partial class Setup : Form
         log.BackColor = Color.White;
         Controls.Add(log);
         LabelAt("같은 이름은 삭제 후 재설치 · Ready Print 및 기본 프린터 자동 관리 끄기", 30, 757, 660, 21, 8);
-        var ch = new Button();
-        var re = new Button();
-        ButtonAt(ch, "프린터 목록 (옛날 화면)", 30, 788, 320);
-        ButtonAt(re, "프린터 삭제 (PDF·FAX 제외)", 368, 788, 320);
-        ch.Click += (s, e) => Process.Start(new ProcessStartInfo("explorer.exe", "shell:::{26EE0668-A00A-44D7-9371-BEB064C98683}\\0\\::{A8A91A66-3A7D-4424-8D24-04E180695C7A}") { UseShellExecute = true });
+        var printerList = new Button();
+        var removePrinters = new Button();
+        ButtonAt(printerList, "프린터 목록 (옛날 화면)", 30, 788, 320);
+        ButtonAt(removePrinters, "프린터 삭제 (PDF·FAX 제외)", 368, 788, 320);
+        printerList.Click += (s, e) => Process.Start(new ProcessStartInfo("explorer.exe", "shell:::{26EE0668-A00A-44D7-9371-BEB064C98683}\\0\\::{A8A91A66-3A7D-4424-8D24-04E180695C7A}") { UseShellExecute = true });
         // Controls at or below y=432 move down 34 pixels to make room for the location row placed
         // at 437, and the client height grows by the same 34 (845 to 879).
         foreach (Control control in Controls) if (control.Top >= 432) control.Top += 34;
@@ -208,7 +208,7 @@ partial class Setup : Form
         }
         Text = "dortaren · 프로필 설치용 v2.12";
         // 설치USB 및 메신저 설치 화면은 설치 도구만 표시한다.
-        editFile.Visible = false; re.Visible = false; savePackage.Visible = false; savePackage.Checked = false;
+        editFile.Visible = false; removePrinters.Visible = false; savePackage.Visible = false; savePackage.Checked = false;
         // Runs before the Configure calls and again after them, so the lock has the last word on
         // enabled and visible states those calls set.
         ApplyProfileLock();

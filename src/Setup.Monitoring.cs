@@ -38,7 +38,7 @@ internal partial class Setup : Form
 				tintecCredentials = FindCredentialFile(tintecCredentials);
 				// The check runs off the UI thread, and a false result stops the install before
 				// anything is written.
-				bool stopped = await Task.Run<bool>(() => CloseMonitoringWindows(out string remaining));
+				bool stopped = await Task.Run(() => CloseMonitoringWindows(out string remaining));
 				if (!stopped)
 				{
 					throw new InvalidOperationException("실행 중인 틴텍을 알림 영역에서 종료한 뒤 단독 설치를 눌러 주세요.");
@@ -51,10 +51,10 @@ internal partial class Setup : Form
 				string monitoringExe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Tinteccnc\\TnboxMps\\TnboxMpsMonitoringApp.exe");
 				if (!File.Exists(monitoringExe))
 				{
-					string text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Tinteccnc\\TnboxMps\\TnboxMpsMonitoringApp.exe");
-					if (File.Exists(text))
+					string x86Exe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Tinteccnc\\TnboxMps\\TnboxMpsMonitoringApp.exe");
+					if (File.Exists(x86Exe))
 					{
-						monitoringExe = text;
+						monitoringExe = x86Exe;
 					}
 				}
 				if (!File.Exists(monitoringExe))
@@ -158,7 +158,7 @@ internal partial class Setup : Form
 		string companyName = (company != null) ? company.Name : "";
 		string place = (tintecLocation.Text ?? "").Trim();
 		status.Text = "모니터링(틴텍) PC 확인 중...";
-		List<SitePc> sitePcs = await Task.Run<List<SitePc>>(() => AskSiteTintec(companyName, place));
+		List<SitePc> sitePcs = await Task.Run(() => AskSiteTintec(companyName, place));
 		// A failed lookup only adds a note; the method returns true on every path.
 		if (sitePcs == null)
 		{
@@ -266,7 +266,7 @@ internal partial class Setup : Form
 		{
 			return;
 		}
-		string[] parts = (manualLast.Text ?? "").Trim().Split(new char[3] { '.', ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
+		string[] parts = (manualLast.Text ?? "").Trim().Split(new[] { '.', ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
 		if (parts.Length == 3 || parts.Length == 4)
 		{
 			List<int> octets = new List<int>();
@@ -303,7 +303,7 @@ internal partial class Setup : Form
 				{
 					// Read errors become null, and the print check with 1500 as its timeout runs
 					// only when no model was identified.
-					model = await Task.Run<string>(() =>
+					model = await Task.Run(() =>
 					{
 						try
 						{

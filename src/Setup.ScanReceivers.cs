@@ -1,8 +1,8 @@
 /*
  * Runs the full install from the form, then passes the installed printers to an elevated
- * PowerShell script that registers them for scan receiving or for page-count checks. onRun copies
- * the checked printers into the install targets before calling Run. enableScanReceivers takes the
- * plan rows and all rows, and picks addresses whose status column shows a completed install. It
+ * PowerShell script that registers them for scan receiving or for page-count checks. OnRun copies
+ * the checked printers into the install targets before calling Install. EnableScanReceivers takes
+ * the plan rows and all rows, and picks addresses whose status column shows a completed install. It
  * passes them to the script as arguments, waits for it to exit, then reads its JSON result file to
  * log messages and mark each plan row. All rows share one column layout: index 1 holds the
  * address, 3 the install status and 4 the registration outcome.
@@ -29,7 +29,7 @@ partial class Setup : Form {
     private delegate bool MonitoringWindowCallback(IntPtr window, IntPtr parameter);
 
     // ---- 설치 실행: 전체 설치 ----
-    private async void onRun(object s, EventArgs ev) {
+    private async void OnRun(object s, EventArgs ev) {
         // Waits first, then re-checks busy and IsDisposed, because the form may have closed or
         // another run may have started during the delay.
         await Task.Delay(600);
@@ -43,7 +43,7 @@ partial class Setup : Form {
     /// everything become count-only targets. For example, plan {A,B} and everything {A,B,C}, all
     /// completed, give ips A,B and counts C.
     /// </summary>
-    private async Task enableScanReceivers(List<ListViewItem> plan, List<ListViewItem> everything) {
+    private async Task EnableScanReceivers(List<ListViewItem> plan, List<ListViewItem> everything) {
         List<string> ips = plan.Where(r => r.SubItems[3].Text == "설치 완료")
                                .Select(r => r.SubItems[1].Text).Distinct().ToList();
         List<string> counts = everything.Where(r => r.SubItems[3].Text == "설치 완료")

@@ -190,7 +190,7 @@ partial class Setup : Form {
         args = Array.FindAll(args, delegate (string x) { return x != "--no-update"; });
         // Updating is skipped for --no-update and when the first argument is --extract-only. When
         // AutoUpdate.Profile returns true, this instance exits at once.
-        if (!noUpdate && !(args.Length > 0 && args[0] == "--extract-only")) { var al = new List<string>(args); if (AutoUpdate.Profile(al.ToArray())) return; }
+        if (!noUpdate && !(args.Length > 0 && args[0] == "--extract-only")) { if (AutoUpdate.Profile(args)) return; }
         if (args.Length == 2 && args[0] == "--extract-only") { Extract(args[1]); return; }
         int ip = Array.IndexOf(args, "--auto-ip");
         // A value after --auto-ip is required. A trailing --auto-ip with no value stays in args

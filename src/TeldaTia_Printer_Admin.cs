@@ -131,7 +131,7 @@ partial class Setup : Form
 
     protected override Point ScrollToControl(Control activeControl)
     {
-        if ((object)activeControl == companySuggestions || (object)activeControl == companySearch)
+        if (activeControl == companySuggestions || activeControl == companySearch)
             return DisplayRectangle.Location;
         return base.ScrollToControl(activeControl);
     }
@@ -263,8 +263,7 @@ partial class Setup : Form
         pickList.Items.Clear();
         foreach (SavedTarget row in list)
         {
-            string h = row.IP;
-            pickList.Items.Add(new PickRow { IP = row.IP, Text = row.Model + "  ·  " + h },
+            pickList.Items.Add(new PickRow { IP = row.IP, Text = row.Model + "  ·  " + row.IP },
                 only == null || only.Contains(row.IP));
         }
         syncingPick = false;

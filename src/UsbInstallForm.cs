@@ -257,7 +257,7 @@ sealed class UsbInstallForm : Form
         catch (Exception ex) { Busy(false, "감지 실패: " + ex.Message); }
     }
 
-    // 2: 드라이버를 넣고 그 기계를 확실히 잡기
+    // 드라이버를 넣고 그 기계를 확실히 잡기
     async Task Install()
     {
         if (busy) return;
@@ -282,9 +282,9 @@ sealed class UsbInstallForm : Form
                 string root = await Task.Run(() => {
                     // Matches on normalized names, and the exception thrown here reaches the catch
                     // below as the status message.
-                    NasItem it2 = client.Search(name).FirstOrDefault(p => PackageSettings.Normalize(p.name) == PackageSettings.Normalize(name));
-                    if (it2 == null) throw new Exception(it.Id + " 기계의 설치 자료(" + name + ")가 아직 NAS에 없습니다. 담당자에게 문의해 주세요.");
-                    return client.Download(it2, prog, null);
+                    NasItem match = client.Search(name).FirstOrDefault(p => PackageSettings.Normalize(p.name) == PackageSettings.Normalize(name));
+                    if (match == null) throw new Exception(it.Id + " 기계의 설치 자료(" + name + ")가 아직 NAS에 없습니다. 담당자에게 문의해 주세요.");
+                    return client.Download(match, prog, null);
                 });
                 // After a download the script reads drivers from the downloaded root with no
                 // shared root, and the package's settings file drives the model and scan template

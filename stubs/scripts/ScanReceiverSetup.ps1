@@ -1,5 +1,5 @@
 # Stand-in for the Windows printer installer script ScanReceiverSetup.ps1 (this project has no Windows): see README "Stand-ins".
-# Run by Setup.enableScanReceivers after a clean batch: powershell.exe -File ScanReceiverSetup.ps1
+# Run by Setup.EnableScanReceivers after a clean batch: powershell.exe -File ScanReceiverSetup.ps1
 # [-Printers a,b] -DisplayName SCAN-nnn -Source <work>\TeldaTia_Manager.exe -ResultPath <json>
 # [-FolderOnly ...] [-CountOnly c,d]. It really installs the scan-receiver tray: copies Source to
 # <CommonApplicationData>\TeldaTia\Manager\TeldaTia_Manager.exe (the ScanTray.InstalledExe path) and
